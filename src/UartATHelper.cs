@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.IO.Ports;
+using FirmUpdate.Common;
 
 namespace FirmUpdate
 {

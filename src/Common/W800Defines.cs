@@ -47,6 +47,12 @@ namespace FirmUpdate.Common
         ErrFileNotFound = 25,
         ErrChangeBuad = 26,
         ErrParamInvalid = 27,
+        ErrResetFail = 28,
+        ErrHasNoDeviceId = 29,
+        ErrNetTest0 = ErrNoNetTest,
+        ErrNetTest1 = ErrNetTest,
+        ErrKeyAlreadyWrite = ErrKeyExist,
+        ErrKeyUnmatch = ErrKeyWrite,
     }
 
     /// <summary>
@@ -157,6 +163,4 @@ namespace FirmUpdate.Common
         public uint next;
         public uint hd_checksum;
     }
-
-    public delegate void dataReceived(object sender, SerialPortEventArgs arg);
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using FirmUpdate.Common;
+using FirmUpdate.UI;
 using log4net;
 using System.IO;
 using System.Threading;

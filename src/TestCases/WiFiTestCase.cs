@@ -66,8 +66,8 @@ namespace FirmUpdate.TestCases
                 }
 
                 err = wifiTest();
-                // The ErrNetTest0 and ErrNetTest1 outcomes are non-zero and are returned
-                // unchanged, so only ErrNoNetTest yields 0 here.
+                // ErrNetTest0 is ErrNoNetTest (a pass) and yields 0; ErrNetTest1 is ErrNetTest and
+                // is returned unchanged.
                 ret = (int)((err == ErrType.ErrNoNetTest) ? ErrType.ErrNo : err);
                 if (ret == 0)
                 {

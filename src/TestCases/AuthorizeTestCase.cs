@@ -3,8 +3,10 @@ using System.Xml.Serialization;
 using System.IO.Ports;
 using System.Windows.Forms;
 using log4net;
+using FirmUpdate.Common;
+using FirmUpdate.UI;
 
-namespace FirmUpdate
+namespace FirmUpdate.TestCases
 {
     [XmlType("AuthorizeTestCase")]
     public class AuthorizeTestCase : TestCase
