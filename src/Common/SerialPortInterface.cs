@@ -29,6 +29,7 @@ namespace FirmUpdate.Common {
         private byte terminator = 0x0d;
         private bool isReset;
         private bool isLogEnable = true;
+        private int openCount;
         /// <summary>
         /// Lock-free add and remove. The loop retries when another thread replaced the delegate
         /// between the read and the CompareExchange, so concurrent subscribers are never lost.
@@ -144,7 +145,7 @@ namespace FirmUpdate.Common {
                 serialPort.Parity = parity;
                 serialPort.PortName = portName;
                 serialPort.StopBits = stopBits;
-                this.serialPort.ReceivedBytesThreshold = 1;
+                // ReceivedBytesThreshold is left at its default of 1: under Mono its setter throws.
                 this.serialPort.NewLine = "\r\n";
                 this.serialPort.WriteTimeout = 1000;
                 if (!isReset) {
@@ -159,6 +160,25 @@ namespace FirmUpdate.Common {
                 // DTR and RTS are set after Open, so they apply to the line that was just opened.
                 serialPort.DtrEnable = !isReset;
                 serialPort.RtsEnable = false;
+                // Mono never raises DataReceived, so a background thread hands waiting bytes to the
+                // handler until this open ends.
+                if (!isReset && Type.GetType("Mono.Runtime") != null) {
+                    int open = ++openCount;
+                    Thread poll = new Thread(() => {
+                        while (open == openCount && serialPort.IsOpen) {
+                            try {
+                                if (serialPort.BytesToRead > 0)
+                                    _serialPort_DataReceived(serialPort, null);
+                                else
+                                    Thread.Sleep(10);
+                            } catch (Exception) {
+                                Thread.Sleep(10);
+                            }
+                        }
+                    });
+                    poll.IsBackground = true;
+                    poll.Start();
+                }
             } catch (Exception ex) {
                 this.log.Error(this.PortName + ": " + ex.Message);
                 this.log.Error(this.PortName + ": " + ex.StackTrace);
@@ -220,7 +240,9 @@ namespace FirmUpdate.Common {
 
         public void RXClear() {
             // Discards everything already received, both in the port's buffer and in the driver.
-            serialPort.ReadExisting();
+            // Under Mono, ReadExisting on an empty buffer waits for ReadTimeout and throws.
+            if (serialPort.BytesToRead > 0)
+                serialPort.ReadExisting();
         }
 
         public int ReadByte() {
@@ -281,6 +303,7 @@ namespace FirmUpdate.Common {
         public void Close() {
             try {
                 if (this.IsOpen) {
+                    openCount++;
                     // Mirrors Open: the data handler was attached only when isReset was false.
                     if (!this.isReset)
                         serialPort.DataReceived -= new SerialDataReceivedEventHandler(_serialPort_DataReceived);
