@@ -55,10 +55,7 @@ namespace FirmUpdate.TestCases
                 }
                 else if (keyLen < 16)
                 {
-                    for (Int32 i = 0; i < (32 - KeyFetch.Length); i++)
-                    {
-                        KeyFetch = "0" + KeyFetch;
-                    }
+                    KeyFetch = KeyFetch.PadLeft(32, '0');
                 }
 
                 byte[] bKey = Struct_Transform.HexStringToBytes(KeyFetch.Substring(0, 32));
