@@ -50,6 +50,8 @@ namespace FirmUpdate.TestCases
             try
             {
                 readMac = readMacAddr();
+                FwupControl.UpdateResult = new UpdateResult();
+                FwupControl.UpdateResult.OldMAC = readMac;
 
                 // A MAC read as all F's is treated as blank; WriteMacAlways forces a new MAC from
                 // the file anyway.
@@ -63,6 +65,7 @@ namespace FirmUpdate.TestCases
                         throw new ErrException(_workingObject.PortName+": Get MAC from file failed!", ErrType.ErrMacWrite);
                     }
                     //write mac
+                    FwupControl.UpdateResult.NewMAC = mac;
                     writeMacAddr(mac);
 
                     log.Info(String.Format("Write Mac success, old mac: {0}, new mac: {1}",readMac,mac));

@@ -232,6 +232,7 @@ namespace FirmUpdate.UI
                 // Resets the baud rate before each pass, because a case may have changed it during
                 // the previous one.
                 _workingObject.BaudRate = 115200;
+                UpdateResult = null;
                 taskHelper.DoTest();
                 Thread.Sleep(100);
             }
@@ -341,12 +342,18 @@ namespace FirmUpdate.UI
         /// <param name="err"></param>
         public void FinishWorkCallback(ErrType err)
         {
-            // Passes null as the result, so e.Result is null and FinishUpdate always receives a
-            // null UpdateResult from this path.
-            RunWorkerCompletedEventArgs e = new RunWorkerCompletedEventArgs(null, null, !IsEnable);
+            // Hands on the pass's UpdateResult (null when no case filled it) with the pass's outcome.
+            if (UpdateResult != null)
+                UpdateResult.result = err == ErrType.ErrNo;
+            RunWorkerCompletedEventArgs e = new RunWorkerCompletedEventArgs(UpdateResult, null, !IsEnable);
             FinishWorkDelegate callback = new FinishWorkDelegate(backgroundWorker_RunWorkerCompleted);
             this.Invoke(callback, this, e, err);
         }
+
+        /// <summary>
+        /// The MACs of the current pass, filled by WriteMacTestCase; cleared at the start of each pass.
+        /// </summary>
+        public UpdateResult UpdateResult { get; set; }
 
         /// <summary>
         /// 是否在运行
