@@ -1,0 +1,14 @@
+#!/bin/bash
+# The test command: installs what is missing, builds the pty preload and runs the xunit tests
+# under Mono, with a virtual display for Windows Forms.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+if ! command -v mono > /dev/null || ! command -v socat > /dev/null || ! command -v xvfb-run > /dev/null \
+    || ! dpkg -s libmono-system-windows-forms4.0-cil > /dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel libmono-system-windows-forms4.0-cil xvfb xauth socat gcc > /dev/null
+fi
+mkdir -p stubs/bin
+gcc -shared -fPIC -O2 -o stubs/bin/libptyioctl.so stubs/ptyioctl.c -ldl
+xvfb-run -a -s "-screen 0 1280x1024x24" env LD_PRELOAD="$PWD/stubs/bin/libptyioctl.so" \
+    dotnet test tests/FirmUpdate.Tests/FirmUpdate.Tests.csproj "$@"
