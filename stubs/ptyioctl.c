@@ -1,7 +1,9 @@
 /* Stand-in for a real serial adapter's modem lines: an LD_PRELOAD library for running the
  * program on pseudo-terminals. Mono's SerialPort.Open sets DTR and RTS with TIOCMGET/TIOCMSET,
  * which a pty refuses ("Inappropriate ioctl for device"). Here those modem-line requests succeed
- * on a pty (reading back no lines set); every other call is passed through unchanged. */
+ * on a pty (reading back no lines set). Closing the port flushes its output (tcflush TCOFLUSH),
+ * which on a pty drops bytes the other end has not read yet, where a serial adapter would already
+ * have sent them; on a pty that flush is skipped. Every other call is passed through unchanged. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
@@ -10,6 +12,7 @@
 #include <sys/ioctl.h>
 #include <sys/stat.h>
 #include <sys/sysmacros.h>
+#include <termios.h>
 
 static int is_pty(int fd)
 {
@@ -42,4 +45,15 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return rc;
+}
+
+int tcflush(int fd, int queue)
+{
+    static int (*real_tcflush)(int, int);
+
+    if (!real_tcflush)
+        real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+    if (is_pty(fd) && queue != TCIFLUSH)
+        return queue == TCOFLUSH ? 0 : real_tcflush(fd, TCIFLUSH);
+    return real_tcflush(fd, queue);
 }

@@ -91,6 +91,9 @@ namespace FirmUpdate.UI
         public W800FwupControl(TaskCases taskCases)
         {
             InitializeComponent();
+            // Mono's layout shrinks an AutoSize panel over its anchored result box and progress bar.
+            if (Type.GetType("Mono.Runtime") != null)
+                this.AutoSize = false;
             applicationParams = ApplicationParams.GetInstance();
             #region 结果文本框
 
