@@ -31,6 +31,8 @@ namespace FirmUpdate.Tests
             string dir = "/tmp/firmupdate-tests";
             Directory.CreateDirectory(dir);
             string stubEnd = dir + "/module" + n;
+            File.Delete(Port);
+            File.Delete(stubEnd);
             socat = Process.Start(new ProcessStartInfo("socat",
                 "pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + stubEnd) { UseShellExecute = false });
             for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(stubEnd)); i++)
@@ -44,6 +46,7 @@ namespace FirmUpdate.Tests
             Module.Dispose();
             socat.Kill();
             socat.WaitForExit();
+            File.Delete(Port);
         }
     }
 
@@ -57,11 +60,6 @@ namespace FirmUpdate.Tests
         public readonly W800FwupControl Panel;
         public ErrType? Finished;
         public UpdateResult FinishedResult;
-
-        static Rig()
-        {
-            log4net.Config.XmlConfigurator.Configure();
-        }
 
         public Rig(Line line, string cases, int slot = 0, int count = 1)
         {
