@@ -28,9 +28,12 @@ for ((i = 0; i < PORTS; i++)); do
 done
 
 if [ -z "$DISPLAY" ]; then
-    Xvfb :99 -screen 0 1280x1024x24 > /dev/null 2>&1 &
+    N=99
+    while [ -e /tmp/.X$N-lock ]; do N=$((N + 1)); done
+    Xvfb :$N -screen 0 1280x1024x24 > /dev/null 2>&1 &
     PIDS+=($!)
-    export DISPLAY=:99
+    export DISPLAY=:$N
+    echo "Xvfb on display :$N"
     sleep 1
 fi
 
