@@ -38,7 +38,15 @@ namespace FirmUpdate.Tests
             for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(stubEnd)); i++)
                 Thread.Sleep(50);
             Module = new Module(stubEnd);
-            Module.Start();
+            try
+            {
+                Module.Start();
+            }
+            catch
+            {
+                socat.Kill();
+                throw;
+            }
         }
 
         public void Dispose()
