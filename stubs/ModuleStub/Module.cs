@@ -226,6 +226,8 @@ namespace ModuleStub
                         }
                         int b = Next((int)Math.Max(1, Math.Min(100, nextPrompt - Now)));
                         if (b < 0) continue;
+                        // FirmwareMode may have been set from another thread while this read waited.
+                        if (FirmwareMode) { lastRxMs = Now; AtByte((byte)b); continue; }
                         RomByte((byte)b);
                         nextPrompt = Now + PromptMs;
                     }
