@@ -19,22 +19,10 @@ namespace FirmUpdate.Common
             BitConverter.GetBytes((uint)cmd).CopyTo(buf, 5);
             if (len > 0)
                 Array.Copy(data, 0, buf, 9, len);
-            ushort crc = get_crc16(buf, 5, len + 4);
+            ushort crc = CRCCompute.GetCRC16(buf, 5, len + 4, 0xFFFF);
             buf[3] = (byte)(crc & 0xFF);
             buf[4] = (byte)((crc >> 8) & 0xFF);
             return 9 + len;
-        }
-
-        private ushort get_crc16(byte[] buf, int offset, int len)
-        {
-            ushort crc = 0xFFFF;
-            for (int i = offset; i < offset + len; i++)
-            {
-                crc ^= (ushort)(buf[i] << 8);
-                for (int j = 0; j < 8; j++)
-                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
-            }
-            return crc;
         }
 
         /// <summary>
@@ -61,7 +49,13 @@ namespace FirmUpdate.Common
     {
         public static ushort GetCRC_XModem(byte[] buf, int offset, int len)
         {
-            ushort crc = 0;
+            return GetCRC16(buf, offset, len, 0);
+        }
+
+        /// <summary>CRC-16 with poly 0x1021, not reflected; init 0xFFFF gives CRC-16/CCITT-FALSE.</summary>
+        internal static ushort GetCRC16(byte[] buf, int offset, int len, ushort init)
+        {
+            ushort crc = init;
             for (int i = offset; i < offset + len; i++)
             {
                 crc ^= (ushort)(buf[i] << 8);
