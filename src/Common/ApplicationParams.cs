@@ -4,7 +4,8 @@ using System.Configuration;
 namespace FirmUpdate
 {
     /// <summary>
-    /// The program's settings, read from the appSettings of its config file (App.config).
+    /// The program's settings, read from the appSettings of its config file (App.config) by
+    /// LoadParams, which MainForm calls before any of them is read.
     /// </summary>
     public class ApplicationParams
     {
@@ -16,12 +17,12 @@ namespace FirmUpdate
         }
 
         /// <summary>Port names in grid order, separated by ';'; an empty entry leaves a gap.</summary>
-        public string ComsLayout { get; private set; } = "";
-        public List<string> ExclusiveCom { get; private set; } = new List<string>();
-        public int LineCount { get; private set; } = 4;
-        public int ItemWidth { get; private set; } = 220;
-        public int ItemHeight { get; private set; } = 160;
-        public string TestCaseConfigFile { get; private set; } = "TestCases.xml";
+        public string ComsLayout { get; private set; }
+        public List<string> ExclusiveCom { get; private set; }
+        public int LineCount { get; private set; }
+        public int ItemWidth { get; private set; }
+        public int ItemHeight { get; private set; }
+        public string TestCaseConfigFile { get; private set; }
 
         public void LoadParams()
         {
