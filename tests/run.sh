@@ -3,10 +3,10 @@
 # under Mono, with a virtual display for Windows Forms.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-if ! command -v mono > /dev/null || ! command -v socat > /dev/null || ! command -v xvfb-run > /dev/null \
-    || ! dpkg -s libmono-system-windows-forms4.0-cil > /dev/null 2>&1; then
+PACKAGES="mono-devel libmono-system-windows-forms4.0-cil xvfb xauth socat gcc"
+if ! dpkg -s $PACKAGES > /dev/null 2>&1; then
     apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-devel libmono-system-windows-forms4.0-cil xvfb xauth socat gcc > /dev/null
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PACKAGES > /dev/null
 fi
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/libptyioctl.so stubs/ptyioctl.c -ldl
