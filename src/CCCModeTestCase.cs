@@ -98,12 +98,11 @@ namespace FirmUpdate
                     }
                     
                     // A RetryTimes of 0 or less means wait until cancelled. A value of N gives up
-                    // after N - 1 passes, and this check runs before the 'C' test on the same
-                    // pass.
+                    // after N passes without 'C' or NAK; one on the N-th pass still counts.
                     if (retryTimes > 0)
                     {
                         retryTimes--;
-                        if(retryTimes == 0)
+                        if(retryTimes == 0 && !isGetC)
                         {
                             error = ErrType.ErrTransferData;
                             break;

@@ -23,8 +23,15 @@ namespace FirmUpdate
             // The length is cast to int, so an image of 2 GB or more would not fit.
             int fileLen = (int)file.Length;
 
-            List<Stream> blocks = ImageHelper.SplitImg(file);
-            file.Close();
+            List<Stream> blocks;
+            try
+            {
+                blocks = ImageHelper.SplitImg(file);
+            }
+            finally
+            {
+                file.Close();
+            }
             int offset = 0;
             if (blocks != null)
             {

@@ -75,12 +75,14 @@ namespace FirmUpdate
                 string lineFilePath = FilePath + ".ln";
                 if (File.Exists(lineFilePath))
                 {
-                    StreamReader lineFile = new StreamReader(lineFilePath);
-                    string line_str = lineFile.ReadLine();
-                    // A damaged .ln file makes this parse throw. The outer catch then returns an
-                    // empty line.
-                    line = long.Parse(line_str);
-                    lineFile.Close();
+                    using (StreamReader lineFile = new StreamReader(lineFilePath))
+                    {
+                        string line_str = lineFile.ReadLine();
+                        // A damaged .ln file makes this parse throw. The outer catch then returns
+                        // an empty line.
+                        line = long.Parse(line_str);
+                        lineFile.Close();
+                    }
                 }
                 while (true)
                 {
@@ -151,6 +153,8 @@ namespace FirmUpdate
             catch (Exception ex)
             {
                 log.Error(ex.Message, ex);
+                // On a failure no line is handed out, so none goes out unrecorded in .backup.
+                aLine = "";
             }
             finally
             {

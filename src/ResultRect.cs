@@ -18,8 +18,12 @@ namespace FirmUpdate
             // Shrinks by one pixel so the 2-pixel pen stays inside the client area.
             r.Inflate(-1,-1);
             base.OnPaint(e);
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(this.rectColor), 2), r);            
-            e.Graphics.DrawString(this.text, new Font(SystemFonts.DefaultFont.FontFamily, 16) , new SolidBrush(Color.Black), this.txtLocation);
+            using (Pen pen = new Pen(this.rectColor, 2))
+            using (Font font = new Font(SystemFonts.DefaultFont.FontFamily, 16))
+            {
+                e.Graphics.DrawRectangle(pen, r);
+                e.Graphics.DrawString(this.text, font, Brushes.Black, this.txtLocation);
+            }
         }
         public bool IsReset
         {

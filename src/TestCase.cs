@@ -146,11 +146,21 @@ namespace FirmUpdate
 
                 if (errtype == ErrType.ErrNo)
                 {
-                    errtype = wifiTest();
+                    try
+                    {
+                        errtype = wifiTest();
+                    }
+                    catch
+                    {
+                        // A scan reply that does not parse throws here; the port is closed
+                        // before the exception goes on.
+                        _workingObject.Close();
+                        throw;
+                    }
                 }
             }
-            // wifiTest returns ErrNoNetTest when TestType is not 0, 1 or 2, or when Wscan returns
-            // nonzero. That value is reported as ErrNo.
+            // wifiTest returns ErrNoNetTest when TestType is not 0, 1 or 2. That value is reported
+            // as ErrNo.
             if (errtype == ErrType.ErrNoNetTest)
                 errtype = ErrType.ErrNo;
             _workingObject.Close();
@@ -209,7 +219,7 @@ namespace FirmUpdate
             // toSuccessCount check
             if (toSuccessCount <= 0 && !string.IsNullOrEmpty(this.SsidList))
             {
-                toSuccessCount = this.SsidList.Split(new char[] { ';' }).Count() - 1;
+                toSuccessCount = this.SsidList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Count();
             }
 
             // Net Test
@@ -220,8 +230,10 @@ namespace FirmUpdate
                     foreach (string s in SsidList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         int i = 0;
-                        rssiMin = rssiMins[index];
-                        rssiMax = rssiMaxs[index];
+                        // An SSID past the end of RssiRange gets -100~0, as a range with both
+                        // ends left empty does.
+                        rssiMin = index < rssiMins.Count ? rssiMins[index] : -100;
+                        rssiMax = index < rssiMaxs.Count ? rssiMaxs[index] : 0;
                         // The break on the first in-range match means each configured SSID counts
                         // at most once, even if the scan lists it several times.
                         foreach (string listSsid in ssids)
@@ -301,6 +313,7 @@ namespace FirmUpdate
                     info.TestResults = rssis;
                     FwupControl.UpdateResultRectInfoCallback(info);
                 }
+                else result = ErrType.ErrNetTest;
             }
             else if (TestType == 1)
             {

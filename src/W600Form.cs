@@ -74,16 +74,16 @@ namespace FirmUpdate
         {
             W600FwupControl tbControl, find = null;
             int i = 0;
-            // The loop stops at the first missing "tbReg" + i. Because panels are named by layout
-            // position, a gap in ComsLayout hides any panel placed after it.
-            while (panel1.Controls.Find("tbReg" + i, true).Length > 0)
+            // Panels are named by layout position, so every position in ComsLayout is looked at and
+            // a missing "tbReg" + i (a gap) is skipped.
+            while (i < applicationParams.ComsLayout.Split(';').Length)
             {
-                tbControl = panel1.Controls.Find("tbReg" + i, true).First() as W600FwupControl;
+                tbControl = panel1.Controls.Find("tbReg" + i, true).FirstOrDefault() as W600FwupControl;
+                i++;
                 if (tbControl == null)
                 {
-                    break;
+                    continue;
                 }
-                i++;
                 if (tbControl.PortName.Equals(portName))
                 {
                     find = tbControl;
@@ -94,8 +94,8 @@ namespace FirmUpdate
         }
 
         /// <summary>
-        /// When a panel is removed, the ones after it move down one name and one row, so the
-        /// numbering stays without gaps.
+        /// When a panel is removed, the ones after it, up to the next gap, move back one name and
+        /// one grid cell. The panel is stopped before it is dropped, as in RemoveAllPortLine.
         /// </summary>
         private void removePortLine(string portName)
         {
@@ -105,6 +105,7 @@ namespace FirmUpdate
             W600FwupControl tbControl = this.FindFwupControl(portName);
             tbControl.FinishUpdate -= new W600FwupControl.FinishUpdateHandler(tbReg_FinishUpdate);
             int pos = Int32.Parse(tbControl.Name.Replace("tbReg", ""));
+            tbControl.Stop();
             panel1.Controls.Remove(tbControl);
             int i = pos + 1;
             while (true)
@@ -119,7 +120,8 @@ namespace FirmUpdate
                     break;
                 }
                 tbControl.Name = "tbReg" + (i - 1);
-                tbControl.Top = (i - 1) * applicationParams.ItemHeight;
+                tbControl.Top = ((i - 1) / applicationParams.LineCount) * applicationParams.ItemHeight;
+                tbControl.Left = ((i - 1) % applicationParams.LineCount) * applicationParams.ItemWidth;
                 i++;
             }
         }
@@ -183,12 +185,11 @@ namespace FirmUpdate
                     rssiMaxList.Add(rssiMax);
                 }
             }
-            // When ApCount is 0 or less, the required count comes from SsidList itself. One is
-            // subtracted from the split count because the list ends with ';'. Example: "a;b;"
-            // needs 2 matches.
+            // When ApCount is 0 or less, the required count comes from SsidList itself, empty
+            // entries not counted. Example: "a;b;" and "a;b" both need 2 matches.
             if (apcount <= 0 && !String.IsNullOrEmpty(applicationParams.SsidList))
             {
-                apcount = applicationParams.SsidList.Split(';').Count() - 1;
+                apcount = applicationParams.SsidList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Count();
             }
             if (!String.IsNullOrEmpty(applicationParams.SsidList))
             {
@@ -197,10 +198,10 @@ namespace FirmUpdate
                 foreach (string ssidItem in ssidLst)
                 {
                     int j = 0;
-                    // The SSID at position i uses range i, so RssiRange must have at least as many
-                    // entries as SsidList.
-                    rssiMin = rssiMinList[i];
-                    rssiMax = rssiMaxList[i];
+                    // The SSID at position i uses range i. An SSID past the end of RssiRange gets
+                    // -100~0, the same as a range with both ends left empty.
+                    rssiMin = i < rssiMinList.Count ? rssiMinList[i] : -100;
+                    rssiMax = i < rssiMaxList.Count ? rssiMaxList[i] : 0;
 
                     foreach (string str in ssids)
                     {
@@ -410,13 +411,19 @@ namespace FirmUpdate
             if (this.InvokeRequired)
             {
                 MacFileMutex.WaitOne();
-                W600FwupControl.GetMacAddrDelegate macDelegate = new W600FwupControl.GetMacAddrDelegate(this.GetDeviceId);
-                object obj = this.Invoke(macDelegate, new object[] { idx});
-                if (obj != null)
+                try
                 {
-                    devId = obj.ToString();
+                    W600FwupControl.GetMacAddrDelegate macDelegate = new W600FwupControl.GetMacAddrDelegate(this.GetDeviceId);
+                    object obj = this.Invoke(macDelegate, new object[] { idx});
+                    if (obj != null)
+                    {
+                        devId = obj.ToString();
+                    }
                 }
-                MacFileMutex.Set();
+                finally
+                {
+                    MacFileMutex.Set();
+                }
             }
             else
             {
@@ -517,13 +524,19 @@ namespace FirmUpdate
             if (this.InvokeRequired)
             {
                 MacFileMutex.WaitOne();
-                W600FwupControl.GetMacAddrDelegate macDelegate = new W600FwupControl.GetMacAddrDelegate(this.GetMacAddr);
-                object obj = this.Invoke(macDelegate, new object[] { idx});
-                if (obj != null)
+                try
                 {
-                    macAddr = obj.ToString();
+                    W600FwupControl.GetMacAddrDelegate macDelegate = new W600FwupControl.GetMacAddrDelegate(this.GetMacAddr);
+                    object obj = this.Invoke(macDelegate, new object[] { idx});
+                    if (obj != null)
+                    {
+                        macAddr = obj.ToString();
+                    }
                 }
-                MacFileMutex.Set();
+                finally
+                {
+                    MacFileMutex.Set();
+                }
             }
             else
             {

@@ -114,7 +114,8 @@ namespace FirmUpdate
 
         ~W600FwupControl()
         {
-            Stop();
+            // Only the non-UI part of Stop: the controls may already be finalized here.
+            IsEnable = false;
         }
 
         //向外报告更新完成。
@@ -331,7 +332,7 @@ namespace FirmUpdate
                 var pwds = applicationParams.PwdList.Split(new[] { ';' }, StringSplitOptions.None);
 
                 // 获取SSID和Pwd 最小数量
-                var minCount = ssids.Length > pwds.Length ? pwds.Length-1 : ssids.Length;
+                var minCount = ssids.Length > pwds.Length ? pwds.Length : ssids.Length;
                 if (minCount <= 0)
                 {
                     log.Error("The length of SSID List or Pwd List is 0");

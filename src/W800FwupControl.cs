@@ -116,7 +116,9 @@ namespace FirmUpdate
 
         ~W800FwupControl()
         {
-            Stop();
+            // Only the non-UI part of Stop: the controls may already be finalized here.
+            IsEnable = false;
+            taskHelper.CancelTest();
         }
 
         public int LayoutIndex

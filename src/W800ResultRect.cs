@@ -17,8 +17,8 @@ namespace FirmUpdate
             Rectangle rect = ClientRectangle;
             rect.Inflate(-1, -1);
             base.OnPaint(e);
-            e.Graphics.DrawRectangle(
-             new Pen(new SolidBrush(rectColor), 2), rect);
+            using (Pen pen = new Pen(rectColor, 2))
+                e.Graphics.DrawRectangle(pen, rect);
 
             // Test values are drawn only for the ErrNoNetTest state; in any other state testres
             // stays empty and the last block is skipped.
@@ -36,6 +36,7 @@ namespace FirmUpdate
             }
             
             Font font = new Font(SystemFonts.DefaultFont.FontFamily, 12);
+            SolidBrush brush = new SolidBrush(rectColor);
             
             int widthchar = text.Length;
             
@@ -51,7 +52,8 @@ namespace FirmUpdate
                 SizeF macsz = e.Graphics.MeasureString(Mac, mac_font);
                 txtLocation = new PointF(0, 2);
                 e.Graphics.DrawString(Mac, mac_font,
-                 new SolidBrush(rectColor), txtLocation);
+                 brush, txtLocation);
+                mac_font.Dispose();
 
                 // A MAC wider than the box takes the whole first row; otherwise the remaining
                 // width shrinks so later items start to its right, with a 5 pixel gap.
@@ -81,7 +83,8 @@ namespace FirmUpdate
                                row * devid_sz.Height + 2);
                               
                 e.Graphics.DrawString(DeviceId, devid_font,
-                new SolidBrush(rectColor), txtLocation);
+                brush, txtLocation);
+                devid_font.Dispose();
 
                 if (devid_sz.Width > width - 5)
                 {
@@ -111,7 +114,7 @@ namespace FirmUpdate
                                row * sz.Height + 2);
                         
                             e.Graphics.DrawString(restext, font,
-                            new SolidBrush(rectColor), txtLocation);
+                            brush, txtLocation);
 
                             // Only when the whole remainder fits (j == 0) does the row stay open
                             // for the test values; any split starts a new row at full width.
@@ -133,7 +136,12 @@ namespace FirmUpdate
                     {
                         // Text that would start below the box is not drawn, and neither are the
                         // test values, since this returns from OnPaint.
-                        if (row * sz.Height + 2 > Height) return;
+                        if (row * sz.Height + 2 > Height)
+                        {
+                            font.Dispose();
+                            brush.Dispose();
+                            return;
+                        }
                         continue;
                     }
                     break;
@@ -160,8 +168,11 @@ namespace FirmUpdate
                 }
 
                 e.Graphics.DrawString(testres, font_,
-                new SolidBrush(rectColor), txtLocation);
+                brush, txtLocation);
+                font_.Dispose();
             }
+            font.Dispose();
+            brush.Dispose();
         }
 
         public bool IsReset

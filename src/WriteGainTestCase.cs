@@ -72,10 +72,10 @@ namespace FirmUpdate
                     string prefix = System.Text.Encoding.ASCII.GetString(buffer, 0, 2);
                     if (prefix == "G:")
                     {
-                        // Compares 104 bytes (42 * 2 + 20), each sent as two ASCII hex characters
-                        // after the "G:" prefix, so a Gain list shorter than 104 entries throws
-                        // IndexOutOfRangeException here.
-                        len = 42 * 2 + 20;
+                        // Compares 84 bytes (42 * 2), each sent as two ASCII hex characters after
+                        // the "G:" prefix, which are the 170 bytes waited for above; a Gain list
+                        // shorter than 84 entries throws IndexOutOfRangeException here.
+                        len = 42 * 2;
                         byte tmp = 0x00;
                         for (int i = 0; i < len; i++)
                         {

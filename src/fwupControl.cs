@@ -81,10 +81,10 @@ namespace FirmUpdate
             
             if (_workingObject == null)
                 return;
-            if (isReset == false)
+            if (isReset == false || !String.IsNullOrEmpty(fileBurnName))
             {
-                // On the normal path, "at+&updm=0" is sent before the port is closed to leave the
-                // download mode that burnFlash entered.
+                // On the normal path, and on a reset with a burn file, "at+&updm=0" is sent before
+                // the port is closed to leave the download mode that burnFlash entered.
                 _workingObject.Send("at+&updm=0\r");
                 
                 currentTimeThread = new Thread(new ThreadStart(backgroundWorker_DoWork));
@@ -126,13 +126,14 @@ namespace FirmUpdate
             int pktSize;
             byte pktNum = 1;
             ErrType result = 0;
+            int waitCnt = 0;
             try
             {
                 while (true)
                 {
                     // This loop repeats, closing and reopening the port each time, until the
-                    // receiver answers NAK or 'C'. A double CAN ends the update with a transfer
-                    // error.
+                    // receiver answers NAK or 'C'. A double CAN, or MAX_ERR_CNT passes without
+                    // either answer, ends the update with a transfer error.
                     if (_workingObject == null || _workingObject.Open(true) == false)
                     {
                         log.Error(_workingObject.PortName + " could not be opened");
@@ -172,6 +173,12 @@ namespace FirmUpdate
                     if (Finished)
                         break;
                     _workingObject.Close();
+                    if (++waitCnt >= MAX_ERR_CNT)
+                    {
+                        err = true;
+                        result = ErrType.ErrTransferData;
+                        return;
+                    }
                 }
 
                 aFile = new FileStream(fileName, FileMode.Open, FileAccess.Read);
@@ -394,9 +401,10 @@ namespace FirmUpdate
                 // Each block is announced as 528 bytes before the block itself is sent.
                 _workingObject.Send("at+&updd=528\r");
                 isFinished = autoEvent.WaitOne(2000);
-                // A device error ends the transfer. A timeout reopens the port and goes on.
-                // retryTime is shared by both steps, so the timeouts of the whole file are limited
-                // together, not per block.
+                // A device error ends the transfer. A timeout reopens the port and goes on; after
+                // a data timeout the same block is announced and sent again. retryTime is shared
+                // by both steps, so the timeouts of the whole file are limited together, not per
+                // block.
                 if (err || !isFinished)
                 {
                     log.Error(_workingObject.PortName + " updd失败");
@@ -414,6 +422,7 @@ namespace FirmUpdate
                     retryTime++;
                 }
                 //Send DLD data
+                Array.Clear(Data, bytesRead, Data.Length - bytesRead);
                 Data.CopyTo(fw.Data, 0);
                 _workingObject.RXClear();
                 isFinished = _workingObject.Send(fw.toByteArray(), 0, 528);
@@ -433,6 +442,7 @@ namespace FirmUpdate
                         break;
                     }
                     retryTime++;
+                    continue;
                 }
                 pos += bytesRead;
                 bytesRead = aFile.Read(Data, 0, 512);//read data
@@ -619,6 +629,9 @@ namespace FirmUpdate
         /// </summary>
         public void Start(string fileName, long fileSize, bool isReset = false, string fileBurnName="")
         {
+            // A running update keeps its settings; the call then does nothing.
+            if (IsBusy)
+                return;
             this.fileName = fileName;
             this.fileSize = fileSize;
             this.fileBurnName = fileBurnName;
@@ -638,6 +651,11 @@ namespace FirmUpdate
             else
             {
                 progressBar1.Maximum = (int)fileSize;
+                // A burn file is written after the packet transfer, its blocks counted on top.
+                if (!String.IsNullOrEmpty(fileBurnName) && File.Exists(fileBurnName))
+                {
+                    progressBar1.Maximum += (int)new FileInfo(fileBurnName).Length;
+                }
             }
             currentTimeThread = new Thread(new ThreadStart(backgroundWorker_DoWork));
             currentTimeThread.IsBackground = true;
