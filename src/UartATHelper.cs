@@ -24,9 +24,11 @@ namespace FirmUpdate
         public SerialPortInterface WorkingObject
         {
             get { return _workingObject; }
-            set { _workingObject = value; 
-                // Removing the handler first keeps it from being attached twice when the same port
-                // is assigned again, which would append every received chunk to rcvData twice.
+            set { if (_workingObject != null) _workingObject.DataReceived -= new dataReceived(_workingObject_DataReceived);
+                _workingObject = value; 
+                // The previous port loses the handler. Removing it first keeps it from being attached
+                // twice when the same port is assigned again, which would append every received chunk
+                // to rcvData twice.
                 _workingObject.DataReceived -= new dataReceived(_workingObject_DataReceived);
                 _workingObject.DataReceived += new dataReceived(_workingObject_DataReceived); 
             }
@@ -74,7 +76,7 @@ namespace FirmUpdate
         /// <summary>
         /// Resends the scan only while the reply is an error with code -8. Any other outcome,
         /// success included, ends the loop at once. retryTimes of n allows up to n+1 sends, and the
-        /// last parsed code is returned, so 0 means success.
+        /// last parsed code (-1 for no reply) is returned, so 0 means success.
         /// </summary>
         public int Wscan(int retryTimes)
         {
@@ -90,9 +92,10 @@ namespace FirmUpdate
                 _workingObject.Send("at+wscan\r");
                 isWaitOne = autoEvent.WaitOne(5000);
 
-                // lastErr keeps its reset value of 0 unless an "+ERR=" reply sets it, so a timeout
-                // leaves lastErr at 0. The loop then breaks and 0 is returned even though nothing
-                // arrived.
+                // lastErr keeps its reset value of 0 unless an "+ERR=" reply sets it; a timeout
+                // sets -1, so the loop breaks and a failure is returned.
+                if (!isWaitOne)
+                    lastErr = -1;
                 if ((!err && isWaitOne) || lastErr != -8)
                 {
                     break;
@@ -151,9 +154,9 @@ namespace FirmUpdate
                 string[] ssids = ssidList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 string[] pwds = pwdList.Split(new char[] { ';' });
 
-                // When there are more SSIDs than passwords, one fewer than the password count is
-                // used. For example, 3 SSIDs and 2 passwords give len 1.
-                int len = ssids.Length > pwds.Length ? pwds.Length - 1: ssids.Length;
+                // When there are more SSIDs than passwords, only the paired ones are used. For
+                // example, 3 SSIDs and 2 passwords give len 2.
+                int len = ssids.Length > pwds.Length ? pwds.Length : ssids.Length;
                 if (len <= 0)
                 {
                     log.Error("The length of SSID List or Pwd List is 0");
@@ -177,8 +180,10 @@ namespace FirmUpdate
                 {
                     err = false;
 
-                    //set ssid
+                    //set ssid; a join reply that came after its wait timed out is dropped first
                     _workingObject.RXClear();
+                    autoEvent.Reset();
+                    rcvData = "";
                     _workingObject.Send(string.Format("at+SSID=!{0}\r", ssids[i]));
                     bool isWaitOne = autoEvent.WaitOne(2000);
                     if (err || !isWaitOne)
@@ -293,8 +298,8 @@ namespace FirmUpdate
                 throw new ErrException("Write Device ID error!", ErrType.ErrDevIdWrite);
             }
 
-            //device ID should be align to 4.
-            byte[] alignBytes = new byte[deviceIdLen + 4];
+            //device ID should be align to 4: the ID and its zero terminator, rounded up to whole words.
+            byte[] alignBytes = new byte[(deviceIdLen + 4 + 3) / 4 * 4];
             System.Array.Copy(bytes, alignBytes, deviceIdLen);
             for (int i = 0; i < 4; i++)
             {
@@ -303,8 +308,7 @@ namespace FirmUpdate
 
             //get location string
             string deviceIdLocationStr = deviceIdLocation.ToString("x");
-            // For a non-multiple of 4, the last word reads past the buffer. With deviceIdLen 6,
-            // the buffer is 10 bytes and ToUInt32 at index 8 throws.
+            // With deviceIdLen 6 the buffer is 12 bytes, so the last word at index 8 is all zeros.
             for (int i = 0; i < deviceIdLen + 4; i += 4)
             {
                 uint u = BitConverter.ToUInt32(alignBytes, i);

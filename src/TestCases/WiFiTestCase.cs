@@ -242,7 +242,8 @@ namespace FirmUpdate.TestCases
         /// </summary>
         private ErrType wifiTest()
         {
-            ErrType err = ErrType.ErrNoNetTest;
+            // A scan that fails leaves ErrNetTest.
+            ErrType err = ErrType.ErrNetTest;
             if (this.TestType == 0)
             {
                 // wscan

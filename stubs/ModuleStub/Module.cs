@@ -221,7 +221,7 @@ namespace ModuleStub
                         bool inSession = session != null && Now - lastBlockMs < 1000;
                         if (Now >= nextPrompt)
                         {
-                            if (!inSession) Send(PROMPT);
+                            if (!inSession) Send(Faults.Contains("NAK prompts") ? NAK : PROMPT);
                             nextPrompt = Now + PromptMs;
                         }
                         int b = Next((int)Math.Max(1, Math.Min(100, nextPrompt - Now)));
@@ -382,7 +382,7 @@ namespace ModuleStub
             if (at < 0 && line.Trim().Length == 0) return;
             string reply;
             lock (sync) reply = at < 0 ? Err(-1) : AtCommand(line.Substring(at));
-            Send(Ascii(reply));
+            if (reply != null) Send(Ascii(reply));
         }
 
         string AtCommand(string line)
@@ -398,6 +398,8 @@ namespace ModuleStub
                         JoinedSsid = null;
                         return Ok(null);
                     case "at+wscan":
+                        if (ConsumeFault("wscan")) return Err(-1);
+                        if (ConsumeFault("wscan silent")) return null;
                         var lines = AccessPoints.Select((a, i) =>
                         {
                             FillBssid(a, i);

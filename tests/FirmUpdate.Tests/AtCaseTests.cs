@@ -39,10 +39,10 @@ namespace FirmUpdate.Tests
             return path;
         }
 
-        private static string DevIdCase(string file)
+        private static string DevIdCase(string file, int length = 8)
         {
             return "<TestCase xsi:type=\"WriteDevIdTestCase\"><Description>Device ID</Description><DeviceIdFile>" + file
-                + "</DeviceIdFile><DeviceIdLocation>1E0000</DeviceIdLocation><DeviceIdLength>8</DeviceIdLength></TestCase>";
+                + "</DeviceIdFile><DeviceIdLocation>1E0000</DeviceIdLocation><DeviceIdLength>" + length + "</DeviceIdLength></TestCase>";
         }
 
         private static string WiFiCase(int wleav, int type, string ranges, int apCount, string ssids, string pwds)
@@ -77,16 +77,18 @@ namespace FirmUpdate.Tests
             }
         }
 
-        [Fact]
-        public void WriteDevIdWritesTheNextFileLineToABlankModuleAndShowsIt()
+        [Theory]
+        [InlineData("WM000001")]
+        [InlineData("WM0001")] // a length that is not a multiple of 4
+        public void WriteDevIdWritesTheNextFileLineToABlankModuleAndShowsIt(string id)
         {
-            string file = DevIdFile("WM000001", "WM000002");
+            string file = DevIdFile(id, "WM000002");
             using (var line = Firmware())
-            using (var rig = new Rig(line, DevIdCase(file)))
+            using (var rig = new Rig(line, DevIdCase(file, id.Length)))
             {
                 Assert.Equal(0, rig.RunPass());
-                Assert.Equal("WM000001", rig.Result.DeviceId);
-                Assert.Equal(Encoding.ASCII.GetBytes("WM000001\0"), line.Module.ReadFlash(0x1E0000, 9));
+                Assert.Equal(id, rig.Result.DeviceId);
+                Assert.Equal(Encoding.ASCII.GetBytes(id + "\0"), line.Module.ReadFlash(0x1E0000, id.Length + 1));
             }
         }
 
@@ -192,6 +194,21 @@ namespace FirmUpdate.Tests
                 Assert.Equal((int)ErrType.ErrNetTest, rig.RunPass());
                 Assert.Equal("测试错误", rig.Result.Text);
                 Assert.Null(line.Module.JoinedSsid);
+            }
+        }
+
+        [Theory]
+        [InlineData("wscan")]        // the scan is answered with +ERR
+        [InlineData("wscan silent")] // the scan is not answered
+        public void WiFiScanThatFailsGivesErrNetTestAfterAPassedOne(string fault)
+        {
+            using (var line = Firmware(m => AddAp(m, "FactoryAP", -45)))
+            using (var rig = new Rig(line, WiFiCase(0, 0, "-70~-10", 1, "FactoryAP", "")))
+            {
+                Assert.Equal(0, rig.RunPass());
+                line.Module.Faults.Add(fault);
+                Assert.Equal((int)ErrType.ErrNetTest, rig.RunPass());
+                Assert.Equal("测试错误", rig.Result.Text);
             }
         }
 
