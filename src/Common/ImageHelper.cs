@@ -91,7 +91,11 @@ namespace FirmUpdate.Common
                 {
                     int readLen = lenImg > imgBuf.Length ? imgBuf.Length : lenImg;
 
-                    fls.Read(imgBuf, 0, readLen);
+                    // Only the bytes actually read go into the image; a stream that ends early
+                    // ends the body there.
+                    readLen = fls.Read(imgBuf, 0, readLen);
+                    if (readLen == 0)
+                        break;
 
                     img.Write(imgBuf, 0, readLen);
 
@@ -102,9 +106,7 @@ namespace FirmUpdate.Common
                 // the same image.
                 if ((hd.img_type & 0x100) > 0)
                 {
-                    fls.Read(imgBuf, 0, 128);
-
-                    img.Write(imgBuf, 0, 128);
+                    img.Write(imgBuf, 0, fls.Read(imgBuf, 0, 128));
 
                     len -= 128;
                 }

@@ -84,10 +84,10 @@ namespace FirmUpdate.Common
                 {
                     StreamReader sr1 = new StreamReader(path);
                     string lineStr = sr1.ReadLine();
+                    sr1.Close();
                     // FilePath.ln holds the count of lines already skipped; if it is missing,
                     // reading starts at line 0.
                     lineSeek = long.Parse(lineStr);
-                    sr1.Close();
                 }
 
                 while (true)

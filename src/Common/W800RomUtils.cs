@@ -66,6 +66,8 @@ namespace FirmUpdate.Common
                         throw new ErrException(_workingObject.PortName+": Read OTP parameters failed!", ErrType.ErrReadOTP);
                 }
             }
+            if (totalLen < 4)
+                throw new ErrException(_workingObject.PortName+": Read OTP parameters failed!", ErrType.ErrReadOTP);
             // Skips the 4-byte prefix and decodes the hex text. For example, "OTP:0A0B" followed
             // by LF gives the bytes 0x0A 0x0B.
             return Struct_Transform.HexStringToBytes(Encoding.ASCII.GetString(recvBuf, 4, totalLen - 4));
@@ -275,6 +277,8 @@ namespace FirmUpdate.Common
                         throw new ErrException(_workingObject.PortName+": Read OTP parameters failed!", ErrType.ErrReadOTP);
                 }
             }
+            if (totalLen < 4)
+                throw new ErrException(_workingObject.PortName+": Read FlashId Desity failed!", ErrType.ErrReadOTP);
             String resultStr = Encoding.ASCII.GetString(recvBuf, 4, totalLen - 4);
             // The reply text can contain commas between the hex digits; these are removed before
             // decoding, and the first two bytes are read as a ushort.
@@ -405,12 +409,15 @@ namespace FirmUpdate.Common
                     // Gives the chip time to switch its UART before the port's own rate changes.
                     Thread.Sleep(100);
                 }
+                else
+                    return -2; // no 'C' prompt: the command is not sent
             }
             catch (System.TimeoutException err)
             {
                 log.Debug(err);
+                return -2;
             }
-            // This line is reached after a timeout as well as after an ACK.
+            // This line is reached only after an ACK.
             _workingObject.BaudRate = baud;
             return 0;
         }

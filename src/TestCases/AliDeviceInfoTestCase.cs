@@ -45,8 +45,8 @@ namespace FirmUpdate.TestCases
                 //get key item
                 String[] keyitem = keyval[0].Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
 
-                //get value item
-                String[] valitem = keyval[1].Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                //get value item; an empty value keeps its place, so each value stays on its key
+                String[] valitem = keyval[1].Split(new string[] { "," }, StringSplitOptions.None);
 
                 byte[] buffer = new byte[8192];
                 // The first 64 bytes are kept for the image header that PrepareImgHeader writes.

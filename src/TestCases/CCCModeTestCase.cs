@@ -86,11 +86,11 @@ namespace FirmUpdate.TestCases
                     log.Error(_workingObject.PortName+": Unhandle error!");
                     goto exit;
                 }
-                // A RetryTimes of 0 or less means the polling has no limit, and N allows N-1
-                // polling rounds.
+                // A RetryTimes of 0 or less means the polling has no limit, and N allows N
+                // polling rounds; a handshake completed in the last one still succeeds.
                 if (retryTimes > 0)
                 {
-                    if (--retryTimes == 0)
+                    if (--retryTimes == 0 && cccCount < 3)
                     {
                         res = ErrType.ErrTransferData;
                         log.Error(_workingObject.PortName+": Times over error!");

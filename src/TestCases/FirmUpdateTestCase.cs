@@ -41,8 +41,15 @@ namespace FirmUpdate.TestCases
            
             FileStream fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
             int fileLen = (int)fs.Length;
-            List<Stream> streamList = ImageHelper.SplitImg(fs);
-            fs.Close();
+            List<Stream> streamList;
+            try
+            {
+                streamList = ImageHelper.SplitImg(fs);
+            }
+            finally
+            {
+                fs.Close();
+            }
             int orignPos = 0;
             if (streamList != null)
             {

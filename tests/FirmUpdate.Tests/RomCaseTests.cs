@@ -68,6 +68,19 @@ namespace FirmUpdate.Tests
         }
 
         [Fact]
+        public void BaudRateFailsAndKeepsTheRateWhenTheModuleDoesNotPrompt()
+        {
+            using (var line = new Line(93))
+            using (var rig = new Rig(line, Case("BaudRateTestCase", "<BaudRate>921600</BaudRate>")))
+            {
+                line.Module.Faults.Add("NAK prompts");
+                Assert.Equal((int)ErrType.ErrChangeBuad, rig.RunPass());
+                Assert.Equal(115200, line.Module.BaudRate);
+                Assert.Equal(115200, rig.Panel.SerialPort.BaudRate);
+            }
+        }
+
+        [Fact]
         public void FirmUpdateBurnsEverySectionAtItsAddressThenChangesTheRate()
         {
             var image = File.ReadAllBytes("data/image.fls");
@@ -101,6 +114,24 @@ namespace FirmUpdate.Tests
                 foreach (var text in new[] { "ProductKey", "DeviceName", "DeviceSecret", "a1PrKey01", "dev0001", "secret00007919" })
                     Assert.Contains(text, flash);
                 Assert.Contains("a1PrKey01,dev0001,secret00007919", File.ReadAllLines(csv + ".backup"));
+            }
+        }
+
+        [Fact]
+        public void AliDeviceInfoKeepsAnEmptyValueOnItsOwnKey()
+        {
+            string csv = Path.GetTempFileName();
+            temps.Add(csv);
+            File.WriteAllLines(csv, new[] { "ProductKey,DeviceName,DeviceSecret", "a1PrKey01,,secret00007919" });
+            using (var line = new Line(93))
+            using (var rig = new Rig(line, Case("AliDeviceInfoTestCase",
+                "<ProductDeviceFile>" + csv + "</ProductDeviceFile><ProductDeviceLocation>81F0000</ProductDeviceLocation>")))
+            {
+                Assert.Equal(0, rig.RunPass());
+                // A record is the key, 00, the value length's low byte, two more bytes, '=', the value.
+                string flash = Encoding.ASCII.GetString(line.Module.ReadFlash(0x081F0000, 256));
+                Assert.Equal('\0', flash[flash.IndexOf("DeviceName\0") + 11]);
+                Assert.Equal("=secret00007919", flash.Substring(flash.IndexOf("DeviceSecret\0") + 16, 15));
             }
         }
 
