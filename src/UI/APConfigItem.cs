@@ -87,7 +87,8 @@ namespace FirmUpdate.UI {
             // Shrinking by one pixel keeps the 2-pixel pen inside the client area, so the border
             // is not clipped at the right and bottom edges.
             rect.Inflate(-1, -1);
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(rectColor), 2), rect);
+            using (Pen pen = new Pen(rectColor, 2))
+                e.Graphics.DrawRectangle(pen, rect);
         }
     }
 }

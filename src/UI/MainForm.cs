@@ -263,8 +263,8 @@ namespace FirmUpdate.UI
 
         private void toolStripButton4_Click(object sender, EventArgs e)
         {
-            TestConfigForm m = new TestConfigForm();
-            m.ShowDialog(this);
+            using (TestConfigForm m = new TestConfigForm())
+                m.ShowDialog(this);
         }
     }
 }

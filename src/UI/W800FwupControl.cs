@@ -133,9 +133,10 @@ namespace FirmUpdate.UI
         /// </summary>
         ~W800FwupControl()
         {
-            // The finalizer runs on the finalizer thread, so anything Stop does to controls
-            // happens off the UI thread.
-            Stop();
+            // Only the non-UI part of Stop: this runs on the finalizer thread, and the controls
+            // may already be finalized.
+            IsEnable = false;
+            taskHelper.CancelTest();
         }
 
         /// <summary>

@@ -35,7 +35,8 @@ namespace FirmUpdate.UI
             Rectangle rect = ClientRectangle;
             rect.Inflate(-1, -1);
             base.OnPaint(e);
-            e.Graphics.DrawRectangle(new Pen(new SolidBrush(rectColor), 2), rect);
+            using (Pen pen = new Pen(rectColor, 2))
+                e.Graphics.DrawRectangle(pen, rect);
 
             // i counts 2, 1, 0, so at most three results are taken, e.g. [5,7,9,11] gives " 5 7
             // 9".
@@ -50,6 +51,7 @@ namespace FirmUpdate.UI
             }
 
             Font strFont = new Font(SystemFonts.DefaultFont.FontFamily, 12);
+            SolidBrush brush = new SolidBrush(rectColor);
 
             int len = this.text.Length;
             int len2 = len;
@@ -66,7 +68,8 @@ namespace FirmUpdate.UI
                 // The MAC is always at the top left. If it is too wide, the following items start
                 // on the next line.
                 txtLocation = new PointF(0, 2);
-                e.Graphics.DrawString(this.Mac, strFont2, new SolidBrush(rectColor), txtLocation);
+                e.Graphics.DrawString(this.Mac, strFont2, brush, txtLocation);
+                strFont2.Dispose();
                 if (strSize2.Width > remainWidth - 5) fontLine++;
                 else remainWidth -= strSize2.Width + 5;
             }
@@ -86,7 +89,8 @@ namespace FirmUpdate.UI
                 // txtLocation is reassigned before every DrawString, so the positions set in
                 // SetError never decide placement.
                 txtLocation = new PointF(Width - remainWidth, fontLine * strSize3.Height + 2);
-                e.Graphics.DrawString(this.DeviceId, strFont3, new SolidBrush(rectColor), txtLocation);
+                e.Graphics.DrawString(this.DeviceId, strFont3, brush, txtLocation);
+                strFont3.Dispose();
                 if (strSize3.Width > remainWidth - 5)
                 {
                     fontLine++;
@@ -112,7 +116,7 @@ namespace FirmUpdate.UI
                         if (strSize.Width <= (remainWidth - 5) || str.Length == 1)
                         {
                             txtLocation = new PointF(Width - remainWidth, fontLine * strSize.Height + 2);
-                            e.Graphics.DrawString(str, strFont, new SolidBrush(rectColor), txtLocation);
+                            e.Graphics.DrawString(str, strFont, brush, txtLocation);
                             // The line stays open only when the whole remainder fit (i == 0). A
                             // partial piece ends the line.
                             if (strSize.Width <= (remainWidth - 5) && i == 0)
@@ -132,7 +136,12 @@ namespace FirmUpdate.UI
                     {
                         // Painting stops once the next line would start below the control, and the
                         // test results are then not drawn.
-                        if (fontLine * strSize.Height + 2 > Height) return;
+                        if (fontLine * strSize.Height + 2 > Height)
+                        {
+                            strFont.Dispose();
+                            brush.Dispose();
+                            return;
+                        }
                     }
                 }
             }
@@ -155,8 +164,11 @@ namespace FirmUpdate.UI
                     txtLocation = new PointF(0, fontLine * strSize.Height + 2);
                     remainWidth = Width - strSize2.Width;
                 }
-                e.Graphics.DrawString(macCpy, strFont2, new SolidBrush(rectColor), txtLocation);
+                e.Graphics.DrawString(macCpy, strFont2, brush, txtLocation);
+                strFont2.Dispose();
             }
+            strFont.Dispose();
+            brush.Dispose();
 
         }
 
