@@ -36,11 +36,11 @@ namespace FirmUpdate
             if (!string.IsNullOrEmpty(strProductDev) && strProductDev.Contains("\r\n"))
             {
                 // Line 1 of the text holds comma-separated keys and line 2 the matching values in
-                // the same order; a key with no value makes ValString[index] throw.
+                // the same order; an empty value keeps its place, so each value stays on its key.
                 string[] temp = strProductDev.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 string[] KeyString = temp[0].Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                string[] ValString = temp[1].Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                string[] ValString = temp[1].Split(new string[] { "," }, StringSplitOptions.None);
 
                 byte[] block = new byte[8192];
                 // Records begin at offset 64 because the first 64 bytes are kept for the image

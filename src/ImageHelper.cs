@@ -67,7 +67,11 @@ namespace FirmUpdate
                 while (tmpLen > 0)
                 {
                     int num1 = (tmpLen > fw.Length) ? fw.Length : tmpLen;
-                    fls.Read(fw, 0, num1);
+                    // Only the bytes actually read are copied; a stream that ends early ends the
+                    // body there.
+                    num1 = fls.Read(fw, 0, num1);
+                    if (num1 == 0)
+                        break;
                     subFstream.Write(fw, 0, num1);
                     tmpLen -= num1;
                 }
@@ -75,8 +79,7 @@ namespace FirmUpdate
                 // copied along with it.
                 if ((hff.img_type & 0x100) > 0)
                 {
-                    fls.Read(fw, 0, 128);
-                    subFstream.Write(fw, 0, 128);
+                    subFstream.Write(fw, 0, fls.Read(fw, 0, 128));
                     len -= 128;
                 }
                 subFstream.Seek(0, SeekOrigin.Begin);
