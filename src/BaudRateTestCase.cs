@@ -21,7 +21,7 @@ namespace FirmUpdate
             {
                 rtn = ErrType.ErrOpenUart;
             }
-            else if (ChangeBuad(BaudRate) != 0)
+            else if (ChangeBaud(BaudRate) != 0)
             {
                 rtn = ErrType.ErrUnknow;
             }
@@ -36,7 +36,7 @@ namespace FirmUpdate
             return 0;
         }
 
-        private int ChangeBuad(int baud)
+        private int ChangeBaud(int baud)
         {
             Boolean bResult;
             SpecialCmd specialCmd = new SpecialCmd();

@@ -49,7 +49,7 @@ namespace FirmUpdate
                 // error at ErrTransferData.
                 if (error == ErrType.ErrNo)
                 {
-                    ResutlRectInfo resultInfo = new ResutlRectInfo();
+                    ResultRectInfo resultInfo = new ResultRectInfo();
                     resultInfo.Error = ErrType.ErrNo;
                     FwupControl.UpdateResultRectInfoCallback(resultInfo);
                 }

@@ -20,7 +20,7 @@ namespace FirmUpdate
             {
                 // Returns the helper's result code as it is. An ErrException is turned into its
                 // error code, and the port is closed in both cases.
-                ret = AtHelper.RestParam();
+                ret = AtHelper.ResetParam();
             }
             catch (ErrException ex)
             {

@@ -96,22 +96,22 @@ namespace FirmUpdate
         ///byte数组->结构体
         ///</summary>
         ///<param name="bytes">byte数组</param>
-        ///<param name="strcutType">结构体类型</param>
+        ///<param name="structType">结构体类型</param>
         ///<returns>转换后的结构体</returns>
-        public static object BytesToStruct(byte[] bytes, Type strcutType)
+        public static object BytesToStruct(byte[] bytes, Type structType)
         {
             //得到结构体的大小
-            int size = Marshal.SizeOf(strcutType);
+            int size = Marshal.SizeOf(structType);
             //分配结构体大小的内存空间
             IntPtr structPtr = Marshal.AllocHGlobal(size);
             //将byte数组拷到分配好的内存空间
             try
             {
-                // bytes must hold at least Marshal.SizeOf(strcutType) bytes, otherwise
+                // bytes must hold at least Marshal.SizeOf(structType) bytes, otherwise
                 // Marshal.Copy throws.
                 Marshal.Copy(bytes, 0, structPtr, size);
                 //将内存空间转换为目标结构体
-                return Marshal.PtrToStructure(structPtr, strcutType);
+                return Marshal.PtrToStructure(structPtr, structType);
             }
             finally
             {

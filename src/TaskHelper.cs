@@ -32,10 +32,10 @@ namespace FirmUpdate
         public int DoTest()
         {
             int iRet = 0;
-            ResutlRectInfo rr;
+            ResultRectInfo rr;
             foreach (TestCase tc in Tests)
             {
-                rr = new ResutlRectInfo();
+                rr = new ResultRectInfo();
                 tc.FwupControl = FwupControl;
                 tc.WorkingObject = WorkingObject;
                 tc.AtHelper = AtHelper;

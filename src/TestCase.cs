@@ -118,7 +118,7 @@ namespace FirmUpdate
         public override int DoTest()
         {
             ErrType errtype = ErrType.ErrNo;
-            ResutlRectInfo ri = new ResutlRectInfo();
+            ResultRectInfo ri = new ResultRectInfo();
 
             // Close runs on every path, including when Open fails, so the port is never left open
             // by this step.
@@ -309,7 +309,7 @@ namespace FirmUpdate
                     result = ret ? ErrType.ErrNetTestSucess : ErrType.ErrNetTest;
                     // The matched RSSIs are sent to the screen even when the check fails. The list
                     // may be null.
-                    ResutlRectInfo info = new ResutlRectInfo();
+                    ResultRectInfo info = new ResultRectInfo();
                     info.TestResults = rssis;
                     FwupControl.UpdateResultRectInfoCallback(info);
                 }

@@ -357,26 +357,26 @@ namespace FirmUpdate
             {
                 string deviceIds = rcvAllData.Substring(4).ToUpper();
                 string[] bs = deviceIds.Split(new char[] { ',' });
-                byte[] resule = new byte[u32Count * 4];
+                byte[] result = new byte[u32Count * 4];
                 int k = 0;
                 // Each hex word becomes 4 little-endian bytes, which mirrors WriteDevId. If the
-                // reply holds more words than u32Count, the copy overflows resule.
+                // reply holds more words than u32Count, the copy overflows result.
                 foreach (string b in bs)
                 {
                     uint t = uint.Parse(b, System.Globalization.NumberStyles.HexNumber);
-                    byte[] deviceIdByts = BitConverter.GetBytes(t);
-                    Array.Copy(deviceIdByts, 0, resule, k, 4);
+                    byte[] deviceIdBytes = BitConverter.GetBytes(t);
+                    Array.Copy(deviceIdBytes, 0, result, k, 4);
                     k += 4;
                 }
 
                 // An unprogrammed or corrupt area gives an empty string rather than an exception.
-                if (!IsDevIdValid(resule, deviceIdLen))
+                if (!IsDevIdValid(result, deviceIdLen))
                 {
                     log.Info(_workingObject.PortName + " Device ID格式错误 " + rcvAllData);
                     return devId;
                 }
 
-                devId = Encoding.Default.GetString(resule, 0, deviceIdLen);
+                devId = Encoding.Default.GetString(result, 0, deviceIdLen);
             }
             else
             {
@@ -421,7 +421,7 @@ namespace FirmUpdate
         }
         
         //AT+RSTF
-        public int RestParam()
+        public int ResetParam()
         {
             bool isWaitOne = false;
 

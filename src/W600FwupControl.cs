@@ -108,7 +108,7 @@ namespace FirmUpdate
             _workingObject.DataReceived -= new dataReceived(_workingObject_DataReceived);
             _workingObject.DataReceived += new dataReceived(_workingObject_DataReceived);
 
-            w800RomUtils.WorkingOjbect = _workingObject;
+            w800RomUtils.WorkingObject = _workingObject;
             autoEvent = new AutoResetEvent(false);
         }
 

@@ -81,7 +81,7 @@ namespace FirmUpdate
             _workingObject.DataBits = 8;
             _workingObject.Handshake = Handshake.None;
             _workingObject.StopBits = StopBits.One;
-            w800RomUtils.WorkingOjbect = _workingObject;
+            w800RomUtils.WorkingObject = _workingObject;
 
             // If the file cannot be read, the constructor returns early and taskHelper keeps its
             // default instance without the links set at the end.
@@ -191,7 +191,7 @@ namespace FirmUpdate
         /// means leave the error as it is. This touches resultRect1 directly, so it has to be
         /// called on the UI thread.
         /// </summary>
-        public void UpdateResultRectInfoCallback(ResutlRectInfo result)
+        public void UpdateResultRectInfoCallback(ResultRectInfo result)
         {
             if (result == null)
             {

@@ -339,7 +339,7 @@ namespace FirmUpdate
             }
         }
     }
-    public class ResutlRectInfo
+    public class ResultRectInfo
     {
         public String Text { get; set; }
         public ErrType Error { get; set; }
@@ -350,7 +350,7 @@ namespace FirmUpdate
         /// DeviceId and TestResults stay null here; the paint code checks for null and empty before
         /// using them.
         /// </summary>
-        public ResutlRectInfo()
+        public ResultRectInfo()
         {
             Text = "";
             Error = ErrType.ErrInit;

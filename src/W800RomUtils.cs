@@ -10,7 +10,7 @@ namespace FirmUpdate
     {
         #region property
         private SerialPortInterface _workingObject;
-        public SerialPortInterface WorkingOjbect
+        public SerialPortInterface WorkingObject
         {
             set
             {
@@ -151,7 +151,7 @@ namespace FirmUpdate
         /// Sends command 0x3c and parses a reply of the form "FID:&lt;hex, comma-separated&gt;\n";
         /// the low byte is the flash ID and the high byte the density.
         /// </summary>
-        public ushort readFlashIdDesity()
+        public ushort readFlashIdDensity()
         {
             int tRx;
             int count;
@@ -190,9 +190,9 @@ namespace FirmUpdate
         {
             // Default base; only an ID of 0xC8 with a density below 22 gives base 0.
             uint baseAddr = 0x01000;
-            ushort flashIdDesity = readFlashIdDesity();
-            int flashid = flashIdDesity & 0xFF;
-            int desity = (flashIdDesity >> 8) & 0xFF;
+            ushort flashIdDensity = readFlashIdDensity();
+            int flashid = flashIdDensity & 0xFF;
+            int density = (flashIdDensity >> 8) & 0xFF;
             switch (flashid)
             {
                 case 0x85:
@@ -203,7 +203,7 @@ namespace FirmUpdate
                 case 0xC8:
                     {
                         // 16 + 6 = 22; 0xC8 parts at or above this density keep base 0x1000.
-                        if (desity >= 16 + 6)
+                        if (density >= 16 + 6)
                         {
                             baseAddr = 0x1000;
                         }

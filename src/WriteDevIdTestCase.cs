@@ -39,7 +39,7 @@ namespace FirmUpdate
             }
             try
             {
-                ResutlRectInfo resultInfo = new ResutlRectInfo();
+                ResultRectInfo resultInfo = new ResultRectInfo();
                 string DeviceId = AtHelper.ReadDevId(_deviceIdLocation, DeviceIdLength);
                 // An ID already on the device is kept and reported, so a unit that is flashed
                 // again does not use up a fresh ID.

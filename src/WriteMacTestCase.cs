@@ -56,7 +56,7 @@ namespace FirmUpdate
                     log.Info(string.Format("Write Mac success, old mac: {0}, new mac: {1}", mac, newMac));
                 }
 
-                ResutlRectInfo ret = new ResutlRectInfo();
+                ResultRectInfo ret = new ResultRectInfo();
                 if (ShowMac == 1)
                 {
                     // After a write newMac holds the value just confirmed by read-back; otherwise

@@ -109,10 +109,10 @@ namespace FirmUpdate.Common
         /// <param name="bytes">要转换的字节流</param>
         /// <param name="type">结构体类型</param>
         /// <returns></returns>
-        public static object BytesToStruct(byte[] bytes, Type strcutType)
+        public static object BytesToStruct(byte[] bytes, Type structType)
         {
             //得到结构体的大小
-            int size = Marshal.SizeOf(strcutType);
+            int size = Marshal.SizeOf(structType);
             //分配结构体大小的内存空间
             IntPtr structPtr = Marshal.AllocHGlobal(size);
             try
@@ -120,7 +120,7 @@ namespace FirmUpdate.Common
                 //将byte数组拷到分配好的内存空间
                 Marshal.Copy(bytes, 0, structPtr, size);
                 //将内存空间转换为目标结构体
-                return Marshal.PtrToStructure(structPtr, strcutType);
+                return Marshal.PtrToStructure(structPtr, structType);
             }
             finally
             {

@@ -9,13 +9,13 @@ using FirmUpdate.UI;
 namespace FirmUpdate.Common
 {
     /// <summary>
-    /// Sends ROM-mode special commands to a module over the serial port in WorkingOjbect, which
+    /// Sends ROM-mode special commands to a module over the serial port in WorkingObject, which
     /// must be set and open before any call.
     /// </summary>
     public class W800RomUtils
     {
         private SerialPortInterface _workingObject;
-        public SerialPortInterface WorkingOjbect
+        public SerialPortInterface WorkingObject
         {
             get { return _workingObject; }
             set { _workingObject = value; }
@@ -171,7 +171,7 @@ namespace FirmUpdate.Common
          * <summary>Write Sign enable to otp. </summary>
          * <example> enable = 0 or 1 </example>
          */
-        public void writeSingEnable(int enable)
+        public void writeSignEnable(int enable)
         {
             if (enable > 1 || enable < 0)
                 throw new ErrException(_workingObject.PortName+": Sign En invalid!", ErrType.ErrWriteSignature);
@@ -236,10 +236,10 @@ namespace FirmUpdate.Common
             _workingObject.Send(buf, 0, 9);
         }
         /**
-         * <summary> read flash id desity</summary>
-         * <returns> flash idDesity</returns>
+         * <summary> read flash id density</summary>
+         * <returns> flash idDensity</returns>
          */
-        public UInt16 readFlashIdDesity()
+        public UInt16 readFlashIdDensity()
         {
             int recvLen = 0;
             Byte[] recvBuf = new Byte[1024];
@@ -292,12 +292,12 @@ namespace FirmUpdate.Common
         public uint readOtpBaseAddr(ref FLASH_OTP_WR_PARAM otpParam)
         {
             UInt32 otpBaseAddr = 0x1000;
-            UInt16 idDesity = readFlashIdDesity();
+            UInt16 idDensity = readFlashIdDensity();
             // The low byte of the ID is used as the manufacturer value and the high byte as the
             // capacity/type value, even though the names say the opposite. Both are checked
             // against the constants below.
-            int flashSize = idDesity & 0xFF;
-            int productor = (idDesity >> 8) & 0xFF;
+            int flashSize = idDensity & 0xFF;
+            int productor = (idDensity >> 8) & 0xFF;
 
             // These are the defaults: base 0x1000, page size 256, erase size 1024. The switch
             // adjusts them for each chip, and it throws for any chip not listed.
@@ -365,7 +365,7 @@ namespace FirmUpdate.Common
         }
         private log4net.ILog log = log4net.LogManager.GetLogger("W800RomUtils");
 
-        public int ChangeBuad(int baud)
+        public int ChangeBaud(int baud)
         {
             bool ret;
             int retry = 1;

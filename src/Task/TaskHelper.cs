@@ -39,7 +39,7 @@ namespace FirmUpdate.Task
             int err = 0;
             if (AllCases != null)
             {
-                UI.ResutlRectInfo result;
+                UI.ResultRectInfo result;
                 foreach (TestCases.TestCase testCase in AllCases.Tests)
                 {
                     // Cases come from a shared clone, so the port, helper and panel are bound
@@ -77,7 +77,7 @@ namespace FirmUpdate.Task
                     log.Info(WorkingObject.PortName + " Test case " + testCase.Description + (err == 0 ? " Success" : " Failed"));
                     if (err != 0)
                     {
-                        result = new UI.ResutlRectInfo();
+                        result = new UI.ResultRectInfo();
                         result.Error = (ErrType)err;                       
                         FwupControl.UpdateResultRectInfoCallback(result);
                         // Holds the failure on screen for 2 s before the finish callback and the

@@ -27,7 +27,7 @@ namespace FirmUpdate.TestCases
             }
             try
             {
-                ResutlRectInfo resultInfo = new ResutlRectInfo();
+                ResultRectInfo resultInfo = new ResultRectInfo();
 
                 byte[] authKey = new byte[216];
                 ret = AtHelper.ReadAuthKey(0x08000400u, 216, authKey);

@@ -45,10 +45,10 @@ namespace FirmUpdate.TestCases
                 W800RomUtils w800Device = new W800RomUtils();
                 // The device helper sends the speed change over this port, so it must be open
                 // first.
-                w800Device.WorkingOjbect = _workingObject;
+                w800Device.WorkingObject = _workingObject;
 
                 // 更改波特率
-                if (w800Device.ChangeBuad(BaudRate) != 0)
+                if (w800Device.ChangeBaud(BaudRate) != 0)
                 {
                     ret = ErrType.ErrChangeBuad;
                     log.Error(_workingObject.PortName + ": Change Buad error!");

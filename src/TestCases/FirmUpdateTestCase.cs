@@ -50,13 +50,13 @@ namespace FirmUpdate.TestCases
             {
                 fs.Close();
             }
-            int orignPos = 0;
+            int originPos = 0;
             if (streamList != null)
             {
                 foreach (Stream s in streamList)
                 {
-                    err = burnStream(s, orignPos, fileLen);
-                    orignPos += (int)s.Length;
+                    err = burnStream(s, originPos, fileLen);
+                    originPos += (int)s.Length;
                     s.Close();
 
                     if (err != ErrType.ErrNo)
@@ -70,9 +70,9 @@ namespace FirmUpdate.TestCases
 
                 if (err == ErrType.ErrNo)
                 {
-                    ResutlRectInfo resutlRectInfo = new ResutlRectInfo();
-                    resutlRectInfo.Error = ErrType.ErrNo;
-                    FwupControl.UpdateResultRectInfoCallback(resutlRectInfo);
+                    ResultRectInfo resultRectInfo = new ResultRectInfo();
+                    resultRectInfo.Error = ErrType.ErrNo;
+                    FwupControl.UpdateResultRectInfoCallback(resultRectInfo);
                     if (BaudRate > 0)
                     {
                         Thread.Sleep(100);

@@ -26,11 +26,11 @@ namespace FirmUpdate.TestCases
 
             try {
                 W800RomUtils util = new W800RomUtils();
-                util.WorkingOjbect = _workingObject;
+                util.WorkingObject = _workingObject;
                 if (BaudRate > 0)
                 {
                     // A baud-change failure is reported as a reset failure.
-                    if (util.ChangeBuad(BaudRate) != 0)
+                    if (util.ChangeBaud(BaudRate) != 0)
                     {
                         return (int)ErrType.ErrResetFail;
                     }

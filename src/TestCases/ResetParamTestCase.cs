@@ -19,7 +19,7 @@ namespace FirmUpdate.TestCases
             int ret;
             try
             {
-                ret = AtHelper.RestParam();
+                ret = AtHelper.ResetParam();
             }
             catch (ErrException err)
             {

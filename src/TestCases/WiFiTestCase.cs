@@ -50,9 +50,9 @@ namespace FirmUpdate.TestCases
 
             try
             {
-                ResutlRectInfo resutlRectInfo = new ResutlRectInfo();
-                resutlRectInfo.Error = ErrType.ErrNetTesting;
-                FwupControl.UpdateResultRectInfoCallback(resutlRectInfo);
+                ResultRectInfo resultRectInfo = new ResultRectInfo();
+                resultRectInfo.Error = ErrType.ErrNetTesting;
+                FwupControl.UpdateResultRectInfoCallback(resultRectInfo);
                 //Wleav
                 if (this.WLEAV != 0)
                 {
@@ -72,8 +72,8 @@ namespace FirmUpdate.TestCases
                 if (ret == 0)
                 {
 
-                    resutlRectInfo.Error = ErrType.ErrNoNetTest;
-                    FwupControl.UpdateResultRectInfoCallback(resutlRectInfo);
+                    resultRectInfo.Error = ErrType.ErrNoNetTest;
+                    FwupControl.UpdateResultRectInfoCallback(resultRectInfo);
                 }
             }
             finally
@@ -254,9 +254,9 @@ namespace FirmUpdate.TestCases
                     bool ok = this.NetTest(out rssis);
                     err = ok ? (ErrType.ErrNetTest0) : ErrType.ErrNetTest1;
                     //show results
-                    ResutlRectInfo resutlInfo = new ResutlRectInfo();
-                    resutlInfo.TestResults = rssis;
-                    FwupControl.UpdateResultRectInfoCallback(resutlInfo);
+                    ResultRectInfo resultInfo = new ResultRectInfo();
+                    resultInfo.TestResults = rssis;
+                    FwupControl.UpdateResultRectInfoCallback(resultInfo);
                 }
             }
             else if (this.TestType == 1)

@@ -22,7 +22,7 @@ namespace FirmUpdate.TestCases
                     throw new ErrException(_workingObject.PortName + ": Open uart failed!", ErrType.ErrOpenUart);
                 }
                 W800RomUtils util = new W800RomUtils();
-                util.WorkingOjbect = _workingObject;
+                util.WorkingObject = _workingObject;
                 util.writeDebugLevel(this.Level);
             }
             catch (ErrException ex)

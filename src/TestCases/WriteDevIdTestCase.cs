@@ -53,7 +53,7 @@ namespace FirmUpdate.TestCases
 
             try
             {
-                var resultInfo = new ResutlRectInfo();
+                var resultInfo = new ResultRectInfo();
 
                 // Read DeviceID
                 string devId = AtHelper.ReadDevId(_deviceIdLocation, DeviceIdLength);

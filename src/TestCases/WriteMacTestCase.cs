@@ -72,7 +72,7 @@ namespace FirmUpdate.TestCases
                     macResult = mac;
                 }
                 // show mac you are reading
-                ResutlRectInfo rectInfo = new ResutlRectInfo();
+                ResultRectInfo rectInfo = new ResultRectInfo();
                 if (ShowMac == 1)
                 {
                     // Shows the newly written MAC if there is one, and otherwise the MAC read from

@@ -28,8 +28,8 @@ namespace FirmUpdate.TestCases
                     throw new ErrException(_workingObject.PortName + ": Open uart failed!", ErrType.ErrOpenUart);
                 }
                 W800RomUtils util = new W800RomUtils();
-                util.WorkingOjbect = _workingObject;
-                util.writeSingEnable(this.Enable);
+                util.WorkingObject = _workingObject;
+                util.writeSignEnable(this.Enable);
 
             }
             catch (ErrException ex)

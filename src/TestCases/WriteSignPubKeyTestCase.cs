@@ -37,7 +37,7 @@ namespace FirmUpdate.TestCases
                     throw new ErrException(_workingObject.PortName+": PubkeyFile is not exists", ErrType.ErrParamInvalid);
                 }
                 W800RomUtils w800 = new W800RomUtils();
-                w800.WorkingOjbect = _workingObject;
+                w800.WorkingObject = _workingObject;
                 w800.writeSignPubKey(PubkeyFile);
 
             }

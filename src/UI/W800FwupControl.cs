@@ -118,7 +118,7 @@ namespace FirmUpdate.UI
             _workingObject.StopBits = StopBits.One;
          
 
-            w800RomUtils.WorkingOjbect = _workingObject;
+            w800RomUtils.WorkingObject = _workingObject;
 
             // Each panel gets its own clone of the case list so that cases on different ports do
             // not share per-run state.
@@ -274,7 +274,7 @@ namespace FirmUpdate.UI
         /// 设置此控件测试情况
         /// </summary>
         /// <param name="result"></param>
-        public void UpdateResultRectInfoCallback(ResutlRectInfo result)
+        public void UpdateResultRectInfoCallback(ResultRectInfo result)
         {
             // A null result clears the panel; otherwise only the fields that are filled in
             // overwrite what is shown, so a case can update one field at a time.

@@ -432,9 +432,9 @@ namespace FirmUpdate.UI
     /// Holds one result box's state. TestResults and DeviceId start null, while the other members
     /// start empty or ErrInit.
     /// </summary>
-    public class ResutlRectInfo
+    public class ResultRectInfo
     {
-        public ResutlRectInfo()
+        public ResultRectInfo()
         {
             this.Text = "";
             this.Error = ErrType.ErrInit;
