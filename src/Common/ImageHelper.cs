@@ -22,7 +22,7 @@ namespace FirmUpdate.Common
         public static int PrepareImgHeader(byte[] bufferHead, int offsetHead, byte[] bufferBin, int offsetBin, uint lenBin, uint headerAddr, uint imgAddr)
         {
             var header = new __T_BOOTER();
-            var _special = new SpecialCmd();
+            var specialCmd = new SpecialCmd();
 
             header.magic_no = IMG_HEAD_MAGIC_NO;
             header.run_img_addr = imgAddr;         // Link code at this addr
@@ -34,12 +34,12 @@ namespace FirmUpdate.Common
             header.ver1 = 667952;
 
 
-            header.run_org_checksum = _special.get_crc32(bufferBin, offsetBin, (int)lenBin, 0x00);
+            header.run_org_checksum = specialCmd.get_crc32(bufferBin, offsetBin, (int)lenBin, 0x00);
             byte[] headTemp = Struct_Transform.StructToBytes(header);
 
             // The header CRC covers only the first 60 bytes, so hd_checksum must sit after them;
             // it is still zero when headTemp is first built.
-            header.hd_checksum = _special.get_crc32(headTemp, 0, 60, 0x00);
+            header.hd_checksum = specialCmd.get_crc32(headTemp, 0, 60, 0x00);
 
             // Serialized a second time so the copied bytes carry the header checksum just
             // computed.

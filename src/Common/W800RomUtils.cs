@@ -34,11 +34,11 @@ namespace FirmUpdate.Common
             int writeLen = 1;
             int recvLen = 0;
             Byte[] recvBuf = new Byte[1024];
-            Byte[] represBuf = new byte[writeLen];
-            represBuf[0] = code;
+            Byte[] payload = new byte[writeLen];
+            payload[0] = code;
             SpecialCmd cmd = new SpecialCmd();
             Byte[] buf = new Byte[9 + writeLen];
-            cmd.tls_test_specialcmd((byte)SpCmd.SPCMD_RD_OTP_PARAM, represBuf, writeLen, ref buf);
+            cmd.tls_test_specialcmd((byte)SpCmd.SPCMD_RD_OTP_PARAM, payload, writeLen, ref buf);
             _workingObject.RXClear();
             _workingObject.Send(buf, 0, 9 + writeLen);
 
@@ -55,7 +55,7 @@ namespace FirmUpdate.Common
                         throw new ErrException(_workingObject.PortName+": Read OTP parameters failed! Read CCC", ErrType.ErrReadOTP);
                     continue;
                 }
-                else if (recvBuf[totalLen] == 0xA) // CR
+                else if (recvBuf[totalLen] == 0xA) // LF
                     break;
                 totalLen += recvLen;
                 // Once four bytes are in, they must be the "OTP:" prefix; any other reply fails at
@@ -83,14 +83,14 @@ namespace FirmUpdate.Common
             // The payload is the parameter code followed by len bytes taken from data[offset].
             int writeLen = 1 + len;
             int rc = 0;
-            Byte[] represBuf = new Byte[writeLen];
-            represBuf[0] = code;
-            Array.Copy(data, offset, represBuf, 1, len);
-            writeLen = represBuf.Count();
+            Byte[] payload = new Byte[writeLen];
+            payload[0] = code;
+            Array.Copy(data, offset, payload, 1, len);
+            writeLen = payload.Count();
 
             SpecialCmd cmd = new SpecialCmd();
             Byte[] buf = new Byte[9 + writeLen];
-            cmd.tls_test_specialcmd((byte)SpCmd.SPCMD_WR_OTP_PARAM, represBuf, writeLen, ref buf);
+            cmd.tls_test_specialcmd((byte)SpCmd.SPCMD_WR_OTP_PARAM, payload, writeLen, ref buf);
 
             _workingObject.RXClear();
             // Waits for the ROM's 'C' prompt before sending, and waits for another 'C' afterwards
@@ -121,16 +121,16 @@ namespace FirmUpdate.Common
             // The payload is the 8-byte packed FLASH_OTP_WR_PARAM followed by the 16-bit program
             // address in little-endian order.
             int len = 8 + 2;
-            Byte[] represBuf = new Byte[len];
+            Byte[] payload = new Byte[len];
 
             Byte[] tmpBuf = Struct_Transform.StructToBytes(otpParam);
-            Array.Copy(tmpBuf, 0, represBuf, 0, 8);
+            Array.Copy(tmpBuf, 0, payload, 0, 8);
             tmpBuf = BitConverter.GetBytes(programAddr);
-            Array.Copy(tmpBuf, 0, represBuf, 8, 2);
+            Array.Copy(tmpBuf, 0, payload, 8, 2);
 
             SpecialCmd cmd = new SpecialCmd();
             Byte[] buf = new Byte[9 + len];
-            cmd.tls_test_specialcmd((byte)SpCmd.SPCMD_SET_OPT_WR_PARAM, represBuf, len, ref buf);
+            cmd.tls_test_specialcmd((byte)SpCmd.SPCMD_SET_OPT_WR_PARAM, payload, len, ref buf);
 
             _workingObject.RXClear();
             int rc = _workingObject.ReadByte();
@@ -268,7 +268,7 @@ namespace FirmUpdate.Common
                         throw new ErrException(_workingObject.PortName+": Read OTP parameters failed! Read CCC", ErrType.ErrReadOTP);
                     continue;
                 }
-                else if (recvBuf[totalLen] == 0xA) // CR
+                else if (recvBuf[totalLen] == 0xA) // LF
                     break;
                 totalLen += recvLen;
                 if (totalLen > 3)
@@ -293,25 +293,23 @@ namespace FirmUpdate.Common
         {
             UInt32 otpBaseAddr = 0x1000;
             UInt16 idDensity = readFlashIdDensity();
-            // The low byte of the ID is used as the manufacturer value and the high byte as the
-            // capacity/type value, even though the names say the opposite. Both are checked
-            // against the constants below.
-            int flashSize = idDensity & 0xFF;
-            int productor = (idDensity >> 8) & 0xFF;
+            // The low byte of the ID is the manufacturer and the high byte the capacity code.
+            int manufacturer = idDensity & 0xFF;
+            int capacity = (idDensity >> 8) & 0xFF;
 
             // These are the defaults: base 0x1000, page size 256, erase size 1024. The switch
             // adjusts them for each chip, and it throws for any chip not listed.
             otpParam.eraseAddr = 0x1000;
             otpParam.pageSize = 256;
             otpParam.eraseSize = 1024;
-            switch (flashSize)
+            switch (manufacturer)
             {
                 case (int)FlashIdType.SPIFLASH_MID_GD:
-                    if (productor >= 0x19)
+                    if (capacity >= 0x19)
                     {
                         otpParam.eraseSize = 2048;
                     }
-                    else if (productor >= 0x16)
+                    else if (capacity >= 0x16)
                     {
                         otpParam.eraseSize = 1024;
                     }
@@ -323,7 +321,7 @@ namespace FirmUpdate.Common
                     }
                     break;
                 case (int)FlashIdType.SPIFLASH_MID_PUYA:
-                    if (productor >= 0x16)
+                    if (capacity >= 0x16)
                     {
                         otpParam.eraseSize = 1024;
                     }
@@ -340,7 +338,7 @@ namespace FirmUpdate.Common
                 case (int)FlashIdType.SPIFLASH_MID_FUDANMICRO:
                     otpBaseAddr = 0x0;
                     otpParam.eraseAddr = 0x0;
-                    if (productor > 0x14)
+                    if (capacity > 0x14)
                     {
                         otpParam.eraseSize = 1024;
                     }

@@ -54,21 +54,21 @@ namespace FirmUpdate.TestCases
         /// </summary>
         private void LockOTP()
         {
-            int bytesRead;
-            SpecialCmd atHelper = new SpecialCmd();
+            int reply;
+            SpecialCmd specialCmd = new SpecialCmd();
             byte[] cmdData = new byte[9];
-            atHelper.tls_test_specialcmd(0x52, null, 0, ref cmdData);
+            specialCmd.tls_test_specialcmd(0x52, null, 0, ref cmdData);
             // Stale input is dropped so the next byte read is the device's reply.
             this._workingObject.RXClear();
-            bytesRead = this._workingObject.ReadByte();
-            if (bytesRead != 'C')
+            reply = this._workingObject.ReadByte();
+            if (reply != 'C')
                 throw new ErrException(this._workingObject.PortName + ": Lock OTP failed!",
                             ErrType.ErrLockOTP);
             // The count of 9 must match the size of cmdData.
             this._workingObject.Send(cmdData, 0, 9);
 
-            bytesRead = this._workingObject.ReadByte();
-            if (bytesRead != 'C')
+            reply = this._workingObject.ReadByte();
+            if (reply != 'C')
                 throw new ErrException(this._workingObject.PortName + ": Lock OTP failed!",
                             ErrType.ErrLockOTP);
         }

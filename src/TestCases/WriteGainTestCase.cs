@@ -37,7 +37,7 @@ namespace FirmUpdate.TestCases
             {
                 if (!string.IsNullOrEmpty(Gain))
                 {
-                    var lenBuf = new byte[1030];
+                    var recvBuf = new byte[1030];
                     var gainStrs = Gain.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     var len = gainStrs.Count();
 
@@ -102,10 +102,10 @@ namespace FirmUpdate.TestCases
                         // arrive.
                         while (len < 170)
                         {
-                            len += _workingObject.Read(lenBuf, len, lenBuf.GetLength(0) - len);
+                            len += _workingObject.Read(recvBuf, len, recvBuf.GetLength(0) - len);
                         }
 
-                        var strValue = Encoding.ASCII.GetString(lenBuf, 0, 2);
+                        var strValue = Encoding.ASCII.GetString(recvBuf, 0, 2);
 
                         if (strValue == "G:")
                         {
@@ -114,7 +114,7 @@ namespace FirmUpdate.TestCases
                             for (int i = 0; i < len; i++)
                             {
                                 // Value i starts at offset 2 + i * 2, after the "G:" prefix.
-                                tmp = Convert.ToByte(Convert.ToInt32(Encoding.ASCII.GetString(lenBuf, 0x02 + i * 2, 2), 16));
+                                tmp = Convert.ToByte(Convert.ToInt32(Encoding.ASCII.GetString(recvBuf, 0x02 + i * 2, 2), 16));
 
                                 if (tmp != gain[i])
                                 {

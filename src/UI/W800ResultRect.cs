@@ -31,7 +31,7 @@ namespace FirmUpdate.UI
         /// </summary>
         protected override void OnPaint(PaintEventArgs e)
         {
-            string macCpy = "";
+            string testResultText = "";
             Rectangle rect = ClientRectangle;
             rect.Inflate(-1, -1);
             base.OnPaint(e);
@@ -45,7 +45,7 @@ namespace FirmUpdate.UI
                 int i = 2;
                 foreach (int result in TestResults)
                 {
-                    macCpy += " " + result;
+                    testResultText += " " + result;
                     if (i-- == 0) break;
                 }
             }
@@ -146,11 +146,11 @@ namespace FirmUpdate.UI
                 }
             }
 
-            if (!string.IsNullOrEmpty(macCpy))
+            if (!string.IsNullOrEmpty(testResultText))
             {
-                macCpy = macCpy.TrimStart();
+                testResultText = testResultText.TrimStart();
                 Font strFont2 = new Font(SystemFonts.DefaultFont.FontFamily, 8);
-                SizeF strSize2 = e.Graphics.MeasureString(macCpy, strFont2);
+                SizeF strSize2 = e.Graphics.MeasureString(testResultText, strFont2);
                 // The results use an 8 pt font, but the line height comes from strSize of the 12
                 // pt text.
                 if (strSize2.Width < remainWidth - 5)
@@ -164,7 +164,7 @@ namespace FirmUpdate.UI
                     txtLocation = new PointF(0, fontLine * strSize.Height + 2);
                     remainWidth = Width - strSize2.Width;
                 }
-                e.Graphics.DrawString(macCpy, strFont2, brush, txtLocation);
+                e.Graphics.DrawString(testResultText, strFont2, brush, txtLocation);
                 strFont2.Dispose();
             }
             strFont.Dispose();
