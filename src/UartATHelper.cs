@@ -63,11 +63,11 @@ namespace FirmUpdate
             _workingObject.RXClear();
             _workingObject.Send("at+wleav\r");
 
-            // A timeout and an error reply both give 4.
+            // A timeout and an error reply both give ErrNetTest.
             bool isWaitOne = autoEvent.WaitOne(2000);
             if (err || (!isWaitOne))
             {
-                return 4;
+                return (int)ErrType.ErrNetTest;
             }
 
             return 0;            
@@ -433,7 +433,7 @@ namespace FirmUpdate
             if (err || !isWaitOne)
             {
                 log.Error("Reset parameter to factory parameter Error!");
-                return 4;
+                return (int)ErrType.ErrNetTest;
             }
 
             return 0;
@@ -451,7 +451,7 @@ namespace FirmUpdate
             if (err || !isWaitOne)
             {
                 log.Error("Query Flash Unique Id Error!");
-                return 18;
+                return (int)ErrType.ErrFlsUidRead;
             }
 
             if (rcvAllData.StartsWith("+OK", true, System.Globalization.CultureInfo.CurrentCulture))
@@ -495,7 +495,7 @@ namespace FirmUpdate
                 if (err || !isWaitOne)
                 {
                     log.Error("Read Authorize Key Error!");
-                    return 20;
+                    return (int)ErrType.ErrKeyRead;
                 }
 
                 if (rcvAllData.StartsWith("+OK", true, System.Globalization.CultureInfo.CurrentCulture))
@@ -543,7 +543,7 @@ namespace FirmUpdate
                 if (err || !isWaitOne)
                 {
                     log.Error("Write Authorize Key Error!");
-                    return 19;
+                    return (int)ErrType.ErrKeyWrite;
                 }
 
                 offset += len;

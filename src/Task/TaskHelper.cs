@@ -57,8 +57,8 @@ namespace FirmUpdate.Task
                     catch (FileNotFoundException e)
                     {
                         log.Error(e.Message, e);
-                        // A missing file is always reported as code 25.
-                        err = 25;
+                        // A missing file is always reported as ErrFileNotFound.
+                        err = (int)ErrType.ErrFileNotFound;
                     }
                     catch (Exception e)
                     {

@@ -85,7 +85,7 @@ namespace FirmUpdate.TestCases
                 #endregion
 
                 SpecialCmd cmdSp = new SpecialCmd();
-                cmdSp.tls_test_specialcmd(80, null, 0, ref Rbuff);
+                cmdSp.tls_test_specialcmd((byte)SpCmd.SPCMD_RD_FLS_UID, null, 0, ref Rbuff);
 
                 _workingObject.RXClear();
                 Boolean IsOk = _workingObject.Send(Rbuff, 0, 9);
@@ -134,7 +134,7 @@ namespace FirmUpdate.TestCases
                 BitConverter.GetBytes(LocationSendAddr).CopyTo(send, 0);
                 plainBytes.CopyTo(send, 4);
 
-                cmdSp.tls_test_specialcmd(75, send, RecSize + 4, ref Rbuff);
+                cmdSp.tls_test_specialcmd((byte)SpCmd.SPCMD_WR_FLS, send, RecSize + 4, ref Rbuff);
 
                 _workingObject.RXClear();
                 IsOk = _workingObject.Send(Rbuff, 0, 9 + RecSize + 4);

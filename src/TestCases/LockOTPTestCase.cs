@@ -57,7 +57,7 @@ namespace FirmUpdate.TestCases
             int reply;
             SpecialCmd specialCmd = new SpecialCmd();
             byte[] cmdData = new byte[9];
-            specialCmd.tls_test_specialcmd(0x52, null, 0, ref cmdData);
+            specialCmd.tls_test_specialcmd((byte)SpCmd.SPCMD_LOCK_OTP, null, 0, ref cmdData);
             // Stale input is dropped so the next byte read is the device's reply.
             this._workingObject.RXClear();
             reply = this._workingObject.ReadByte();

@@ -72,7 +72,7 @@ namespace FirmUpdate.TestCases
                     // The command buffer is the payload plus 9 bytes of framing, e.g. 84 + 9 = 93.
                     var cmdSet = new byte[len + 9];
 
-                    sc.tls_test_specialcmd(0x35, gain, len, ref cmdSet);
+                    sc.tls_test_specialcmd((byte)SpCmd.SPCMD_WR_GAIN, gain, len, ref cmdSet);
 
                     _workingObject.RXClear();
                     _workingObject.Send(cmdSet, 0, len + 9);
@@ -91,7 +91,7 @@ namespace FirmUpdate.TestCases
                         // The read command has no payload, so only the 9 framing bytes are sent.
                         len = 0;
 
-                        sc.tls_test_specialcmd(0x36, null, 0, ref cmdSet);
+                        sc.tls_test_specialcmd((byte)SpCmd.SPCMD_RD_GAIN, null, 0, ref cmdSet);
 
                         _workingObject.RXClear();
                         _workingObject.Send(cmdSet, 0, len + 9);

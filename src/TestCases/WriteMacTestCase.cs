@@ -179,7 +179,7 @@ namespace FirmUpdate.TestCases
                 data[i] = (byte)Convert.ToInt32(mac.Substring(i * 2, 2), 16);
             }
             byte[] buf = new byte[len + 9];
-            specialCmd.tls_test_specialcmd(55, data, len, ref buf);
+            specialCmd.tls_test_specialcmd((byte)SpCmd.SPCMD_WR_MAC, data, len, ref buf);
             _workingObject.RXClear();
             _workingObject.Send(buf, 0, len + 9);
             int rc = _workingObject.ReadByte();
