@@ -227,7 +227,7 @@ namespace FirmUpdate.Common {
                 }
                 // Characters are encoded with the port's Encoding, which is ASCII by default, so
                 // non-ASCII characters are sent as '?'.
-                serialPort.Write(data.ToCharArray(), 0, (int)data.Length);
+                serialPort.Write(data.ToCharArray(), 0, data.Length);
                 if (this.IsLogEnable)
                     log.Info(portName + " Send done");
             } catch (Exception e) {

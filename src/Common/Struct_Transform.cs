@@ -18,7 +18,7 @@ namespace FirmUpdate.Common
             s = s.Replace(" ", "");
             byte[] buffer = new byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
-                buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+                buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
             return buffer;
         }
 
@@ -50,9 +50,9 @@ namespace FirmUpdate.Common
             string hexString = string.Empty;
             // Upper-case pairs with no separator, e.g. { 0x0A, 0xFF } gives "0AFF"; an empty array
             // gives "".
-            for (int i = bs.Length, iLoop = 0; iLoop < i; iLoop++)
+            for (int i = 0; i < bs.Length; i++)
             {
-                hexString += string.Format("{0:X2}", bs[iLoop]);
+                hexString += string.Format("{0:X2}", bs[i]);
             }
             return hexString;
         }
@@ -67,9 +67,9 @@ namespace FirmUpdate.Common
             string hexString = string.Empty;
             // Covers bs[index] to bs[index+len-1]; e.g. index 2, len 3 reads three bytes starting
             // at offset 2.
-            for (int i = len + index, iLoop = index; iLoop < i; iLoop++)
+            for (int i = index; i < index + len; i++)
             {
-                hexString += string.Format("{0:X2}", bs[iLoop]);
+                hexString += string.Format("{0:X2}", bs[i]);
             }
             return hexString;
         }

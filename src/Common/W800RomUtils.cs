@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using FirmUpdate.TestCases;
@@ -86,7 +85,6 @@ namespace FirmUpdate.Common
             Byte[] payload = new Byte[writeLen];
             payload[0] = code;
             Array.Copy(data, offset, payload, 1, len);
-            writeLen = payload.Count();
 
             SpecialCmd cmd = new SpecialCmd();
             Byte[] buf = new Byte[9 + writeLen];
@@ -164,7 +162,7 @@ namespace FirmUpdate.Common
             UInt32 otpAddr = readOtpBaseAddr(ref otpParam);
             setOtpWrParam(otpParam, (UInt16)otpAddr);
             // The level is written as a 4-byte little-endian int.
-            Byte[] tmpBuff = BitConverter.GetBytes((int)level);
+            Byte[] tmpBuff = BitConverter.GetBytes(level);
             writeOtpParam((byte)OTPCmd.OTP_CMD_SE_LVL, tmpBuff, 0, 4);
         }
         /**
@@ -208,7 +206,7 @@ namespace FirmUpdate.Common
             otpPubKeyAddr.len0 = (short)keyData.Length;
             otpPubKeyAddr.addr1 = 0;
             otpPubKeyAddr.len1 = 0;
-            Byte[] otpAddrData = (Byte[])Struct_Transform.StructToBytes(otpPubKeyAddr);
+            Byte[] otpAddrData = Struct_Transform.StructToBytes(otpPubKeyAddr);
 
             // 12 is the packed size of OTP_Param_Addr_t (4+2+4+2).
             writeOtpParam((byte)OTPCmd.OTP_CMD_SIGN_PUBKEY_ADDR, otpAddrData, 0, 12);
@@ -261,7 +259,7 @@ namespace FirmUpdate.Common
             int cccTimes = 2;
             while ((recvLen = _workingObject.Read(recvBuf, totalLen, 1)) > 0)
             {
-                if ((char)recvBuf[0] == 'C')
+                if (recvBuf[0] == 'C')
                 {
                     cccTimes--;
                     if (cccTimes == 0)

@@ -164,7 +164,7 @@ namespace FirmUpdate.TestCases
                 offset += vsize;
                 buffer[offset++] = vlen1;
                 //other 3 bytes is reserved=0
-                System.BitConverter.GetBytes((int)1).CopyTo(buffer, align4(offset));
+                System.BitConverter.GetBytes(1).CopyTo(buffer, align4(offset));
                 offset += 4;
                 return size_all;
             }

@@ -79,7 +79,7 @@ namespace FirmUpdate.TestCases
                 // Runs on every early return too, so the port is always released.
                 _workingObject.Close();
             }
-            return (int)ret;
+            return ret;
         }
 
         public override int CancelTest()
@@ -89,8 +89,7 @@ namespace FirmUpdate.TestCases
 
         private bool IsEmptyAuthKey(byte[] authKey)
         {
-            int Length = authKey.Length;
-            for (int i = 0; i < Length; ++i)
+            for (int i = 0; i < authKey.Length; ++i)
             {
                 if (authKey[i] != 0xff && authKey[i] != 0x00)
                     return false;
@@ -128,8 +127,7 @@ namespace FirmUpdate.TestCases
             {
                 return false;
             }
-            int Length = bs1.Length;
-            for (int i = 0; i < Length; ++i)
+            for (int i = 0; i < bs1.Length; ++i)
             {
                 if (bs1[i] != bs2[i])
                     return false;

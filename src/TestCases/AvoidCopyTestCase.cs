@@ -114,7 +114,6 @@ namespace FirmUpdate.TestCases
                     {
                         FlashUID[i] = (byte)Convert.ToInt32(Encoding.ASCII.GetString(buff, 4 + i * 2, 2), 16);
                     }
-                    String temp = Encoding.ASCII.GetString(buff, 4, 36);
                 }
                 else
                 {

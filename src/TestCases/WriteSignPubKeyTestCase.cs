@@ -50,7 +50,7 @@ namespace FirmUpdate.TestCases
             catch (Exception err)
             {
                 log.Error(err);
-                return (int)-1;
+                return -1;
             }
             finally
             {

@@ -121,7 +121,7 @@ namespace FirmUpdate.UI
             {
                 W800FwupControl.ShowMsgBoxDelegate Invokeobj = new W800FwupControl.ShowMsgBoxDelegate(ShowMessageBox);
                 object[] objects = new object[1];
-                objects[0] = (object)msg;
+                objects[0] = msg;
                 this.Invoke(Invokeobj, objects);
             }
             else
