@@ -28,7 +28,7 @@ namespace FirmUpdate
         private Parity parity;
         private string portName = "";
         private StopBits stopBits = StopBits.One;//停止位
-        private string tString = string.Empty;  //保存字符
+        private string receivedText = string.Empty;  //保存字符
         private byte terminator = 0x0D;          //结束符，默认为回车
         private bool isReset;
 
@@ -206,11 +206,11 @@ namespace FirmUpdate
             try
             {
                 int n = serialPort.Read(ReDatas, 0, ReDatas.Length);  //看看接收到的字节数
-                tString = Encoding.ASCII.GetString(ReDatas, 0, n);      //将字节转换字符
-                log.Info(this.portName + " Recv : " + tString);
+                receivedText = Encoding.ASCII.GetString(ReDatas, 0, n);      //将字节转换字符
+                log.Info(this.portName + " Recv : " + receivedText);
                 if (DataReceived != null) //事件是否为空
                 {
-                    SerialPortEventArgs a = new SerialPortEventArgs(tString); //传入事件参数
+                    SerialPortEventArgs a = new SerialPortEventArgs(receivedText); //传入事件参数
                     DataReceived(this, a);  //调用事件 
                 }
             }

@@ -20,38 +20,16 @@ namespace FirmUpdate.Common {
         private log4net.ILog log = log4net.LogManager.GetLogger("SerialPortInterface");
         private int baudRate = 115200;
         private int dataBits = 8;
-        private dataReceived m;
         private Handshake handshake;
         private Parity parity;
         private string portName = "";
         private StopBits stopBits = StopBits.One;
-        private string tString = string.Empty;
+        private string receivedText = string.Empty;
         private byte terminator = 0x0d;
         private bool isReset;
         private bool isLogEnable = true;
         private int openCount;
-        /// <summary>
-        /// Lock-free add and remove. The loop retries when another thread replaced the delegate
-        /// between the read and the CompareExchange, so concurrent subscribers are never lost.
-        /// </summary>
-        public event dataReceived DataReceived {
-            add {
-                dataReceived d, d2;
-                do {
-                    d = this.m;
-                    d2 = (dataReceived)System.Delegate.Combine(d, value);
-                } while (Interlocked.CompareExchange<dataReceived>(
-                            ref this.m, d2, d) != d);
-            }
-            remove {
-                dataReceived d, d2;
-                do {
-                    d = this.m;
-                    d2 = (dataReceived)System.Delegate.Remove(d, value);
-                } while (Interlocked.CompareExchange<dataReceived>(
-                            ref this.m, d2, d) != d);
-            }
-        }
+        public event dataReceived DataReceived;
 
         public bool IsLogEnable {
             get {
@@ -284,12 +262,12 @@ namespace FirmUpdate.Common {
             Byte[] ReceivedData = new Byte[serialPort.ReadBufferSize];
             try {
                 int rxCharCount = serialPort.Read(ReceivedData, 0, ReceivedData.Length);
-                tString = System.Text.Encoding.ASCII.GetString(ReceivedData, 0, rxCharCount);
+                receivedText = System.Text.Encoding.ASCII.GetString(ReceivedData, 0, rxCharCount);
                 if (this.IsLogEnable)
-                    log.Info(portName + " Recv : " + tString);
-                if (this.m != null) {
-                    SerialPortEventArgs e2 = new SerialPortEventArgs(tString);
-                    this.m(this, e2);
+                    log.Info(portName + " Recv : " + receivedText);
+                if (this.DataReceived != null) {
+                    SerialPortEventArgs e2 = new SerialPortEventArgs(receivedText);
+                    this.DataReceived(this, e2);
                 }
             } catch (Exception ex) {
                 log.Error(this.PortName + ": " + ex.Message);
