@@ -30,7 +30,7 @@ namespace FirmUpdate
             Data.CopyTo(buffer, offset); offset += 512;
             // The CRC covers the first 516 bytes (Num, Sum and Data) and is computed before it is
             // written at offset 516, so the CRC field never covers itself.
-            Crc = (UInt32)CRC32.get_crc(buffer, (517 - 1));
+            Crc = (UInt32)CRC32.get_crc(buffer, 516);
             BitConverter.GetBytes(Crc).CopyTo(buffer, offset); offset += 4;
             Pad.CopyTo(buffer, offset); offset += 8;
 

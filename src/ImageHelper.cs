@@ -16,24 +16,24 @@ namespace FirmUpdate
         public static int PrepareImgHeader(byte[] bufferHead, int offsetHead, 
             byte[] bufferBin, int offsetBin, uint lenBin, uint headerAddr, uint imgAddr)
         {
-            __T_BOOTER hhfHeader = new __T_BOOTER();
-            var foo = new uTils.SpecialCmd();
-            hhfHeader.magic_no = IMG_HEAD_MAGIC_NO;
-            hhfHeader.run_img_addr = imgAddr;
-            hhfHeader.img_header_addr = headerAddr;
-            hhfHeader.img_type = 1;
-            hhfHeader.zip_type = 0;
-            hhfHeader.run_img_len = lenBin;
-            hhfHeader.ver0 = 0x2e302e31;
-            hhfHeader.ver1 = 0x000A3130;
+            __T_BOOTER header = new __T_BOOTER();
+            var specialCmd = new uTils.SpecialCmd();
+            header.magic_no = IMG_HEAD_MAGIC_NO;
+            header.run_img_addr = imgAddr;
+            header.img_header_addr = headerAddr;
+            header.img_type = 1;
+            header.zip_type = 0;
+            header.run_img_len = lenBin;
+            header.ver0 = 0x2e302e31;
+            header.ver1 = 0x000A3130;
             // CRC-32 over exactly lenBin bytes of the image, starting at offsetBin.
-            hhfHeader.run_org_checksum = foo.get_crc32(bufferBin, offsetBin, (int)hhfHeader.run_img_len, 0);
-            var thb = Struct_Transform.StructToBytes(hhfHeader);
+            header.run_org_checksum = specialCmd.get_crc32(bufferBin, offsetBin, (int)header.run_img_len, 0);
+            var headTemp = Struct_Transform.StructToBytes(header);
             // The header checksum covers the first 60 serialized bytes, which is why the struct is
             // serialized again after setting hd_checksum.
-            hhfHeader.hd_checksum = foo.get_crc32(thb, 0, 60, 0);
-            thb = Struct_Transform.StructToBytes(hhfHeader);
-            thb.CopyTo(bufferHead, offsetHead);
+            header.hd_checksum = specialCmd.get_crc32(headTemp, 0, 60, 0);
+            headTemp = Struct_Transform.StructToBytes(header);
+            headTemp.CopyTo(bufferHead, offsetHead);
             return 0;
         }
 
@@ -48,44 +48,44 @@ namespace FirmUpdate
                 return null;
             }
             var fw = new byte[1030];
-            __T_BOOTER hff = new __T_BOOTER();
+            __T_BOOTER hd = new __T_BOOTER();
             int len = (int)fls.Length;
-            List<Stream> slffs = new List<Stream>();
+            List<Stream> result = new List<Stream>();
             // Stops once no more than a header's worth of bytes remains, so a trailing fragment of
             // that size or less is dropped.
-            while (len > System.Runtime.InteropServices.Marshal.SizeOf(hff))
+            while (len > System.Runtime.InteropServices.Marshal.SizeOf(hd))
             {
-                fls.Read(fw, 0, System.Runtime.InteropServices.Marshal.SizeOf(hff));
-                hff = (__T_BOOTER)Struct_Transform.BytesToStruct(fw, typeof(__T_BOOTER));
+                fls.Read(fw, 0, System.Runtime.InteropServices.Marshal.SizeOf(hd));
+                hd = (__T_BOOTER)Struct_Transform.BytesToStruct(fw, typeof(__T_BOOTER));
                 Stream subFstream = new MemoryStream();
-                subFstream.Write(fw, 0, System.Runtime.InteropServices.Marshal.SizeOf(hff));
-                len -= System.Runtime.InteropServices.Marshal.SizeOf(hff);
-                int tmpLen = (int)hff.run_img_len;
+                subFstream.Write(fw, 0, System.Runtime.InteropServices.Marshal.SizeOf(hd));
+                len -= System.Runtime.InteropServices.Marshal.SizeOf(hd);
+                int tmpLen = (int)hd.run_img_len;
                 // Subtracted before the body is copied, so a run_img_len larger than what remains
                 // drives len negative and ends the outer loop after this image.
                 len -= tmpLen;
                 while (tmpLen > 0)
                 {
-                    int num1 = (tmpLen > fw.Length) ? fw.Length : tmpLen;
+                    int readLen = (tmpLen > fw.Length) ? fw.Length : tmpLen;
                     // Only the bytes actually read are copied; a stream that ends early ends the
                     // body there.
-                    num1 = fls.Read(fw, 0, num1);
-                    if (num1 == 0)
+                    readLen = fls.Read(fw, 0, readLen);
+                    if (readLen == 0)
                         break;
-                    subFstream.Write(fw, 0, num1);
-                    tmpLen -= num1;
+                    subFstream.Write(fw, 0, readLen);
+                    tmpLen -= readLen;
                 }
                 // Bit 0x100 of img_type marks an image followed by a 128-byte trailer, which is
                 // copied along with it.
-                if ((hff.img_type & 0x100) > 0)
+                if ((hd.img_type & 0x100) > 0)
                 {
                     subFstream.Write(fw, 0, fls.Read(fw, 0, 128));
                     len -= 128;
                 }
                 subFstream.Seek(0, SeekOrigin.Begin);
-                slffs.Add(subFstream);
+                result.Add(subFstream);
             }
-            return slffs;
+            return result;
         }
     }
 }

@@ -355,7 +355,7 @@ namespace FirmUpdate
         {
             string readLine = "";
             int i = 0;
-            int macIndex = applicationParams.DeviceIdIndex;
+            int deviceIdIndex = applicationParams.DeviceIdIndex;
             if (!String.IsNullOrEmpty(applicationParams.DeviceIdFilePath))
             {
                 StreamReader sr = null;
@@ -364,7 +364,7 @@ namespace FirmUpdate
                     sr = new StreamReader(applicationParams.DeviceIdFilePath);
                     while ((readLine = sr.ReadLine()) != null)
                     {
-                        if (i++ == macIndex)
+                        if (i++ == deviceIdIndex)
                         {
                             break;
                         }
@@ -376,8 +376,8 @@ namespace FirmUpdate
                     }
                     else
                     {
-                        macIndex++;
-                        applicationParams.DeviceIdIndex = macIndex;
+                        deviceIdIndex++;
+                        applicationParams.DeviceIdIndex = deviceIdIndex;
                     }
                 }
                 catch (FileNotFoundException fnfe)

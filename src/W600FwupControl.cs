@@ -734,7 +734,7 @@ namespace FirmUpdate
             string macAddr = "";
             int rate = 0;
             bool oldProtocol = false;
-            var timeoute = 0;
+            var timeoutCount = 0;
             var macWritten = false;
 
             try
@@ -762,12 +762,12 @@ namespace FirmUpdate
                             switch (rcv_cmd[0])
                             {
                                 case NAK:
-                                    timeoute = 0;
+                                    timeoutCount = 0;
                                     NAKFlag = true;
                                     oldProtocol = false;
                                     break;
                                 case CAN:
-                                    timeoute = 0;
+                                    timeoutCount = 0;
                                     if (this._workingObject.Read(rcv_cmd, 0, 1) > 0)
                                     {
                                         if (rcv_cmd[0] == CAN)
@@ -782,7 +782,7 @@ namespace FirmUpdate
                                 default:
                                     if (rcv_cmd[0] == 'C')
                                     {
-                                        timeoute = 0;
+                                        timeoutCount = 0;
                                         NAKFlag = true;
                                         oldProtocol = true;
                                         macAddr = readMacAddr(ref rate);
@@ -793,8 +793,8 @@ namespace FirmUpdate
                                         // This moves the flow to the AT-command path below, which
                                         // assumes the module is already running application
                                         // firmware.
-                                        timeoute++;
-                                        if (timeoute > 3)
+                                        timeoutCount++;
+                                        if (timeoutCount > 3)
                                             throw new TimeoutException();
                                     }
                                     break;
@@ -1061,7 +1061,7 @@ namespace FirmUpdate
                     this._workingObject.Close();
                 }
 
-                // fomart ymodem pack
+                // format ymodem pack
                 fl = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
                 var fileSize = (int)fl.Length;
@@ -1073,7 +1073,7 @@ namespace FirmUpdate
                 {
                     if (!isEnable)
                     {
-                        var ee = new ProgressChangedEventArgs((int)0, null);
+                        var ee = new ProgressChangedEventArgs(0, null);
                         this.Invoke(new UpdateProgressDelegate(this.backgroundWorker_ProgressChanged), this, ee);
                         throw new System.Exception("User break!");
                     }
@@ -1125,14 +1125,14 @@ namespace FirmUpdate
                         }
                         else
                         {
-                            var crc16 = 0;
+                            var checksum = 0;
                             for (i = 3; i < n + 3; i++)
                             {
-                                crc16 += rcv_cmd[i];
+                                checksum += rcv_cmd[i];
                             }
                             // Only the low 8 bits of the sum are kept. For example, a sum of 0x1F3
                             // is sent as 0xF3.
-                            rcv_cmd[n + 3] = (byte)(crc16);
+                            rcv_cmd[n + 3] = (byte)(checksum);
                         }
 
                         var acked = false;

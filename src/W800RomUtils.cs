@@ -29,39 +29,39 @@ namespace FirmUpdate
         public byte[] readOtpParam(byte code)
         {
             int len = 1;
-            int tRx;
+            int recvLen;
             int count;
-            var otp = new byte[1024];
-            var txdata = new byte[len];
-            txdata[0] = code;
-            uTils.SpecialCmd theSCmd = new uTils.SpecialCmd();
-            byte[] bts = new byte[9 + len];
+            var recvBuf = new byte[1024];
+            var payload = new byte[len];
+            payload[0] = code;
+            uTils.SpecialCmd specialCmd = new uTils.SpecialCmd();
+            byte[] buf = new byte[9 + len];
 
-            theSCmd.tls_test_specialcmd(0x3a, txdata, len, ref bts);
+            specialCmd.tls_test_specialcmd(0x3a, payload, len, ref buf);
             this._workingObject.RXClear();
-            this._workingObject.Send(bts, 0, 9 + len);
+            this._workingObject.Send(buf, 0, 9 + len);
             count = 0;
             // Reads one byte at a time until a newline or a read of zero; the newline is not
             // counted.
-            while ((tRx = this._workingObject.Read(otp, count, 1)) > 0)
+            while ((recvLen = this._workingObject.Read(recvBuf, count, 1)) > 0)
             {
-                if (otp[count] == '\n')
+                if (recvBuf[count] == '\n')
                 {
                     break;
                 }
-                count += tRx;
+                count += recvLen;
                 // Once four bytes are in, the reply must start with "OTP:", otherwise reading
                 // stops with ErrReadOTP.
                 if (count > 3)
                 {
-                    if (otp[0] != 'O' || otp[1] != 'T' || otp[2] != 'P' || otp[3] != ':')
+                    if (recvBuf[0] != 'O' || recvBuf[1] != 'T' || recvBuf[2] != 'P' || recvBuf[3] != ':')
                     {
                         throw new ErrException("Read OTP parameters failed!", ErrType.ErrReadOTP);
                     }
                 }
             }
             // A reply shorter than four bytes makes count - 4 negative and GetString throws.
-            return Struct_Transform.HexStringToBytes(System.Text.Encoding.ASCII.GetString(otp, 4, count - 4));
+            return Struct_Transform.HexStringToBytes(System.Text.Encoding.ASCII.GetString(recvBuf, 4, count - 4));
         }
 
         /// <summary>
@@ -71,15 +71,15 @@ namespace FirmUpdate
         public void writeOtpParam(byte code, byte[] data, int offset, int len)
         {
             len = len + 1;
-            var otp = new byte[len];
-            otp[0] = code;
-            Array.Copy(data, offset, otp, 1, len - 1);
-            len = otp.Count();
-            uTils.SpecialCmd theSCmd = new uTils.SpecialCmd();
-            var bts = new byte[len + 9];
-            theSCmd.tls_test_specialcmd(0x39, otp, len, ref bts);
+            var payload = new byte[len];
+            payload[0] = code;
+            Array.Copy(data, offset, payload, 1, len - 1);
+            len = payload.Count();
+            uTils.SpecialCmd specialCmd = new uTils.SpecialCmd();
+            var buf = new byte[len + 9];
+            specialCmd.tls_test_specialcmd(0x39, payload, len, ref buf);
             this._workingObject.RXClear();
-            this._workingObject.Send(bts, 0, 9 + len);
+            this._workingObject.Send(buf, 0, 9 + len);
             len = this._workingObject.ReadByte();
             if (len != 0x43)
             {
@@ -141,11 +141,11 @@ namespace FirmUpdate
 
         public void resetSystem()
         {
-            uTils.SpecialCmd theSCmd = new uTils.SpecialCmd();
-            var bts = new byte[9];
-            theSCmd.tls_test_specialcmd(0x3f, null, 0, ref bts);
+            uTils.SpecialCmd specialCmd = new uTils.SpecialCmd();
+            var buf = new byte[9];
+            specialCmd.tls_test_specialcmd(0x3f, null, 0, ref buf);
             this._workingObject.RXClear();
-            this._workingObject.Send(bts, 0, 9);
+            this._workingObject.Send(buf, 0, 9);
         }
         /// <summary>
         /// Sends command 0x3c and parses a reply of the form "FID:&lt;hex, comma-separated&gt;\n";
@@ -153,27 +153,27 @@ namespace FirmUpdate
         /// </summary>
         public ushort readFlashIdDensity()
         {
-            int tRx;
+            int recvLen;
             int count;
-            var otp = new byte[1024];
+            var recvBuf = new byte[1024];
 
-            uTils.SpecialCmd theSCmd = new uTils.SpecialCmd();
-            byte[] bts = new byte[9];
+            uTils.SpecialCmd specialCmd = new uTils.SpecialCmd();
+            byte[] buf = new byte[9];
 
-            theSCmd.tls_test_specialcmd(0x3c, null, 0, ref bts);
+            specialCmd.tls_test_specialcmd(0x3c, null, 0, ref buf);
             this._workingObject.RXClear();
-            this._workingObject.Send(bts, 0, 9);
+            this._workingObject.Send(buf, 0, 9);
             count = 0;
-            while ((tRx = this._workingObject.Read(otp, count, 1)) > 0)
+            while ((recvLen = this._workingObject.Read(recvBuf, count, 1)) > 0)
             {
-                if (otp[count] == '\n')
+                if (recvBuf[count] == '\n')
                 {
                     break;
                 }
-                count += tRx;
+                count += recvLen;
                 if (count > 3)
                 {
-                    if (otp[0] != 'F' || otp[1] != 'I' || otp[2] != 'D' || otp[3] != ':')
+                    if (recvBuf[0] != 'F' || recvBuf[1] != 'I' || recvBuf[2] != 'D' || recvBuf[3] != ':')
                     {
                         // The message names OTP although this reply is the flash ID; the error
                         // type is the same as for the OTP read.
@@ -181,14 +181,14 @@ namespace FirmUpdate
                     }
                 }
             }
-            string b = System.Text.Encoding.ASCII.GetString(otp, 4, count - 4);
+            string b = System.Text.Encoding.ASCII.GetString(recvBuf, 4, count - 4);
             var bytes = Struct_Transform.HexStringToBytes(b.Replace(",", ""));
             return (ushort)Struct_Transform.BytesToStruct(bytes, typeof(ushort));
         }
 
         public uint readOtpBaseAddr()
         {
-            // Default base; only an ID of 0xC8 with a density below 22 gives base 0.
+            // Default base; only an ID of 0xC8 with a density below 0x16 gives base 0.
             uint baseAddr = 0x01000;
             ushort flashIdDensity = readFlashIdDensity();
             int flashid = flashIdDensity & 0xFF;
@@ -202,8 +202,8 @@ namespace FirmUpdate
                     }
                 case 0xC8:
                     {
-                        // 16 + 6 = 22; 0xC8 parts at or above this density keep base 0x1000.
-                        if (density >= 16 + 6)
+                        // 0xC8 parts at or above this density keep base 0x1000.
+                        if (density >= 0x16)
                         {
                             baseAddr = 0x1000;
                         }

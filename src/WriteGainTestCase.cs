@@ -29,25 +29,25 @@ namespace FirmUpdate
                 if (!string.IsNullOrEmpty(Gain))
                 {
                     byte[] buffer = new byte[1030];
-                    var tks = Gain.Split(new char[] { ',' });
-                    int len = tks.Count();
+                    var gainStrs = Gain.Split(new char[] { ',' });
+                    int len = gainStrs.Count();
                     gain = new byte[len];
                     for (int i = 0; i < len; i++)
                     {
                         // Each comma-separated token is parsed as hex with any "0x" removed, so
                         // "0x1F" and "1F" give the same byte; a value above 0xFF is truncated by
                         // the byte cast.
-                        gain[i] = (byte)Convert.ToInt32(tks[i].Trim().Replace("0x", ""), 16);
+                        gain[i] = (byte)Convert.ToInt32(gainStrs[i].Trim().Replace("0x", ""), 16);
                     }
-                    var theSCmd = new uTils.SpecialCmd();
+                    var specialCmd = new uTils.SpecialCmd();
                     len = gain.Count();
                     // The special command frame is the payload plus 9 bytes of framing, so the
                     // send length is always len + 9.
-                    var bts = new byte[len + 9];
+                    var cmdBuf = new byte[len + 9];
 
-                    theSCmd.tls_test_specialcmd(0x35, gain, len, ref bts);
+                    specialCmd.tls_test_specialcmd(0x35, gain, len, ref cmdBuf);
                     this._workingObject.RXClear();
-                    this._workingObject.Send(bts, 0, len + 9);
+                    this._workingObject.Send(cmdBuf, 0, len + 9);
                     len = this._workingObject.ReadByte();
                     // The module acknowledges a write with the single byte 0x43; anything else is
                     // treated as a failed write.
@@ -59,23 +59,23 @@ namespace FirmUpdate
                     // Reset to zero so the read-back command below is sent as a bare 9-byte frame
                     // with no payload.
                     len = 0;
-                    theSCmd.tls_test_specialcmd(0x36, null, 0, ref bts);
+                    specialCmd.tls_test_specialcmd(0x36, null, 0, ref cmdBuf);
                     this._workingObject.RXClear();
-                    this._workingObject.Send(bts, 0, len + 9);
+                    this._workingObject.Send(cmdBuf, 0, len + 9);
                     int offset = 0;
                     // Keeps reading until at least 170 bytes have arrived; if the module sends
                     // less, this loop does not end on its own.
-                    while (offset < 110 + 60)
+                    while (offset < 170)
                     {
                         offset += this._workingObject.Read(buffer, offset, buffer.GetLength(0) - offset);
                     }
                     string prefix = System.Text.Encoding.ASCII.GetString(buffer, 0, 2);
                     if (prefix == "G:")
                     {
-                        // Compares 84 bytes (42 * 2), each sent as two ASCII hex characters after
+                        // Compares 84 bytes, each sent as two ASCII hex characters after
                         // the "G:" prefix, which are the 170 bytes waited for above; a Gain list
                         // shorter than 84 entries throws IndexOutOfRangeException here.
-                        len = 42 * 2;
+                        len = 84;
                         byte tmp = 0x00;
                         for (int i = 0; i < len; i++)
                         {

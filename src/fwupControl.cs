@@ -233,13 +233,13 @@ namespace FirmUpdate
                     }
                     else //常规校验 
                     {
-                        int tmpchar = 0;
+                        int checksum = 0;
                         for (i = 3; i < pktSize + 3; ++i)
                         {
-                            tmpchar += FrameBuffer[i];
+                            checksum += FrameBuffer[i];
                         }
                         // Only the low 8 bits of the sum are kept.
-                        FrameBuffer[pktSize + 3] = (byte)tmpchar;
+                        FrameBuffer[pktSize + 3] = (byte)checksum;
                     }
                     bool acked = false;
                     // Each packet is sent at most errCnt (2) times. A NAK or any other byte
