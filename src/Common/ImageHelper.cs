@@ -10,7 +10,7 @@ namespace FirmUpdate.Common
     /// </summary>
     public class ImageHelper
     {
-        private const uint IMG_HEAD_MAGIC_NO = 2701131679;
+        private const uint IMG_HEAD_MAGIC_NO = 0xA0FFFF9F;
 
         /// <summary>
         /// 添加镜像头
@@ -30,8 +30,8 @@ namespace FirmUpdate.Common
             header.img_type = 1;                    // c code 
             header.zip_type = 0;
             header.run_img_len = lenBin;
-            header.ver0 = 774909489;
-            header.ver1 = 667952;
+            header.ver0 = 0x2E302E31;
+            header.ver1 = 0x000A3130;
 
 
             header.run_org_checksum = specialCmd.get_crc32(bufferBin, offsetBin, (int)lenBin, 0x00);

@@ -71,16 +71,16 @@ namespace FirmUpdate.Common
     /// </summary>
     public enum FlashIdType : int
     {
-        SPIFLASH_MID_GD = 200,
-        SPIFLASH_MID_ESMT = 28,
-        SPIFLASH_MID_PUYA = 133,
-        SPIFLASH_MID_WINBOND = 239,
-        SPIFLASH_MID_FUDANMICRO = 161,
-        SPIFLASH_MID_BOYA = 104,
-        SPIFLASH_MID_XMC = 32,
-        SPIFLASH_MID_XTX = 11,
-        SPIFLASH_MID_TSINGTENG = 235,
-        SPIFLASH_MID_TSINGTENG_1MB = 205,
+        SPIFLASH_MID_GD = 0xC8,
+        SPIFLASH_MID_ESMT = 0x1C,
+        SPIFLASH_MID_PUYA = 0x85,
+        SPIFLASH_MID_WINBOND = 0xEF,
+        SPIFLASH_MID_FUDANMICRO = 0xA1,
+        SPIFLASH_MID_BOYA = 0x68,
+        SPIFLASH_MID_XMC = 0x20,
+        SPIFLASH_MID_XTX = 0x0B,
+        SPIFLASH_MID_TSINGTENG = 0xEB,
+        SPIFLASH_MID_TSINGTENG_1MB = 0xCD,
     }
 
     /// <summary>
